@@ -94,7 +94,7 @@ public static class Capture
                     // A missing launcher file is shown as size 0 rather than failing the frame.
                     var size = LauncherErrors.Size(System.IO.File.Exists(launcher) ? new System.IO.FileInfo(launcher).Length : 0);
                     view.ShowInstall(paths.LauncherDirectory, $"Başlatıcı: {size}. Oyun başlatıcının içinden indirilir (boyutu indirmeden önce gösterilir) ve aynı klasörün yanına kurulur.",
-                        repairing: false, portable: false);
+                        update: false, mac: false);
                     return view;
                 });
                 CaptureScreen("giris", "02_giris", () =>
@@ -147,10 +147,10 @@ public static class Capture
                     view.ShowBlocked(true);
                     toasts.Show(new Toast { Key = "istek-ornek", Title = "Arkadaşlık isteği", Text = "Gök_Börü arkadaşlık isteği gönderdi.", PrimaryLabel = "Kabul et", SecondaryLabel = "Reddet", Seconds = 15 });
                 });
-                CaptureSocial("parti", "14_parti_paneli", SocialSamples.Party(richPresence: true, invitedAnyone: false, inParty: false, who));
+                CaptureSocial("parti", "14_parti_paneli", SocialSamples.Party(leader: true, lobby: false, gameConnected: false, who));
                 CaptureSocial("davet", "15_davet_bildirimi", SocialSamples.Invite(who), (_, toasts) =>
                     toasts.Show(new Toast { Key = "davet-ornek", Title = "Parti daveti", Text = "Çolpan seni partisine davet ediyor.", PrimaryLabel = "Katıl", SecondaryLabel = "Reddet", Seconds = 42, Countdown = true }));
-                CaptureSocial("katil", "16_katil_bildirimi", SocialSamples.Party(richPresence: false, invitedAnyone: true, inParty: false, who), (_, toasts) =>
+                CaptureSocial("katil", "16_katil_bildirimi", SocialSamples.Party(leader: false, lobby: true, gameConnected: false, who), (_, toasts) =>
                     toasts.Show(new Toast { Key = "parti-lobisi", Title = "Partin Kurultay'a girdi", Text = "Çolpan 2v2 Kurultay lobisi kurdu. Oyunu açıp lobiye katılabilirsin.", PrimaryLabel = "KATIL", SecondaryLabel = "Sonra", Seconds = 120 }));
                 CaptureScreen("lig-karti", "17_lig_karti", () =>
                 {
@@ -187,9 +187,9 @@ public static class Capture
                         // run fails with exit code 1. It is read for party chats too.
                         var friend = snapshot.Friends[3];
                         if (party)
-                            shell.Chat.Open("party", "Parti sohbeti", string.Join(", ", snapshot.Party.Members.Select(member => member.Nickname)), ownsHistory: false);
+                            shell.Chat.Open("party", "Parti sohbeti", string.Join(", ", snapshot.Party.Members.Select(member => member.Nickname)), dm: false);
                         else
-                            shell.Chat.Open(friend.Id, friend.Nickname, "Çevrimiçi", ownsHistory: true);
+                            shell.Chat.Open(friend.Id, friend.Nickname, "Çevrimiçi", dm: true);
                         shell.ShowChat(interactive: true);
                         shell.Chat.SetEnabled(true);
                         shell.Chat.Render(party ? SocialSamples.PartyChat(snapshot) : SocialSamples.Dm(snapshot, friend), snapshot.Self.Id, party, string.Empty);
@@ -205,7 +205,7 @@ public static class Capture
                 // so both an open chat and an unread badge appear.
                 direct.Chat.Unread[direct.Friends[1].Id] = 2;
                 CaptureChat("ozel-mesaj", "21_ozel_mesaj", direct, party: false);
-                CaptureChat("parti-sohbeti", "22_parti_sohbeti", SocialSamples.Party(richPresence: true, invitedAnyone: false, inParty: false, who), party: true);
+                CaptureChat("parti-sohbeti", "22_parti_sohbeti", SocialSamples.Party(leader: true, lobby: false, gameConnected: false, who), party: true);
 
                 if (only == "indirme")
                 {
@@ -256,13 +256,13 @@ public static class Capture
                         core.Settings.Remember,
                         (installed is null ? "Oyun kurulu değil." : $"Kurulu sürüm {installed.Version} ({LauncherSettings.ChannelLabel(installed.Channel)})  ·  disk: {LauncherErrors.Size(core.Installer.DiskUsage())}" + (installed.PreviousVersion is null ? string.Empty : $"\nGeri dönüş için saklanan sürüm: {installed.PreviousVersion}")) + $"\n{paths.GameDirectory}",
                         $"Sürüm {core.Version}" + (status.LauncherUpdate is null ? "  ·  güncel" : $"  ·  yeni sürüm var: {status.LauncherUpdate.Version}") + $"\n{paths.LauncherDirectory}",
-                        hasUpdate: installed?.PreviousVersion is not null, canLeavePublicBeta: installed is not null);
+                        canRollback: installed?.PreviousVersion is not null, gameInstalled: installed is not null);
                     return view;
                 }, who: nickname.Length > 0 ? nickname : "Boz_Kurt");
                 CaptureScreen("kaldir", "10_kaldir", () =>
                 {
                     var view = new InstallView();
-                    view.ShowUninstall(paths.Root, LauncherErrors.Size(core.Installer.DiskUsage()), portable: false);
+                    view.ShowUninstall(paths.Root, LauncherErrors.Size(core.Installer.DiskUsage()), mac: false);
                     return view;
                 });
             }

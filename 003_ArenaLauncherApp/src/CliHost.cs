@@ -62,7 +62,7 @@ public static class CliHost
         if (command == "install")
         {
             var note = shell.Install(source, LauncherCore.CurrentVersion(),
-                desktopShortcut: !args.Contains("--no-desktop"), startMenu: !args.Contains("--no-startmenu"));
+                desktopShortcut: !args.Contains("--no-desktop"), startMenuShortcut: !args.Contains("--no-startmenu"));
             output.WriteLine("kuruldu=" + note);
             WriteShell(paths, shell, output);
             return 0;
@@ -70,7 +70,7 @@ public static class CliHost
         if (command == "uninstall")
         {
             // Game data is removed unless --keep-game is given.
-            var left = shell.Uninstall(removeData: !args.Contains("--keep-game"), current: source);
+            var left = shell.Uninstall(removeGame: !args.Contains("--keep-game"), runningExe: source);
             output.WriteLine("kaldirildi=" + (left ? "kısayollar ve kayıt girdisi silindi; klasör süreç kapanınca silinir" : "evet"));
             WriteShell(paths, shell, output);
             return 0;

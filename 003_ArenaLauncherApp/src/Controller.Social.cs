@@ -292,7 +292,7 @@ public sealed class Controller : IDisposable
             // The party is gone, so the party conversation can't continue and the pane closes.
             if (snap?.Party is null) { _shell.ShowChat(false); return; }
             _shell.Chat.SetSubtitle(PartySubtitle());
-            _shell.Chat.Render(_partyChat, SelfId, party: true, "Parti sohbeti boş. Partidekilere ilk mesajı yaz.");
+            _shell.Chat.Render(_partyChat, SelfId, showNames: true, "Parti sohbeti boş. Partidekilere ilk mesajı yaz.");
         }
         else
         {
@@ -300,7 +300,7 @@ public sealed class Controller : IDisposable
             // The friend left the list (removed or blocked), so their DM pane closes.
             if (friend is null) { _shell.ShowChat(false); return; }
             _shell.Chat.SetSubtitle(SocialText.Status(friend.Status));
-            _shell.Chat.Render(Dm(target), SelfId, party: false, "Henüz mesaj yok. Çevrimdışıysa mesajın, bağlandığında ona ulaşır.");
+            _shell.Chat.Render(Dm(target), SelfId, showNames: false, "Henüz mesaj yok. Çevrimdışıysa mesajın, bağlandığında ona ulaşır.");
         }
 
         // Sending is allowed only while online and with no ban. BannedUntil is empty when there is
@@ -653,7 +653,7 @@ public sealed class Controller : IDisposable
         _home.SetNickname(Core.Account.Nickname);
         _home.SetRank(_social?.Snapshot?.Rank, _social?.Snapshot?.Rank2v2);
         _home.SetStatus(
-            _status ?? new HomeStatus { Action = PlayAction.None, Detail = "Sürüm ve sunucu denetleniyor…" },
+            _status ?? new HomeStatus { Action = PlayAction.Checking, Detail = "Sürüm ve sunucu denetleniyor…" },
             Core.Settings.Channel,
             Core.Account.SignedIn);
         _shell.Show(_home);
@@ -1178,7 +1178,7 @@ public sealed class Controller : IDisposable
     {
         switch (notice.Kind)
         {
-            case SocialNoticeKind.Request:
+            case SocialNoticeKind.FriendRequest:
                 _shell.Toasts.Show(new Toast
                 {
                     Key = "istek-" + notice.Person.Id,
@@ -1191,10 +1191,10 @@ public sealed class Controller : IDisposable
                     Secondary = () => Do(done => _social!.DeclineFriend(notice.Person.Id, done), "İstek reddedildi."),
                 });
                 break;
-            case SocialNoticeKind.Accepted:
+            case SocialNoticeKind.FriendAccepted:
                 _shell.Toasts.Show(new Toast { Key = "kabul-" + notice.Person.Id, Title = "Yeni arkadaş", Text = notice.Text, Seconds = 6 });
                 break;
-            case SocialNoticeKind.Invite when notice.Invite is { } invite:
+            case SocialNoticeKind.PartyInvite when notice.Invite is { } invite:
                 _shell.Toasts.Show(new Toast
                 {
                     Key = "davet-" + invite.InviteId,
@@ -1211,13 +1211,13 @@ public sealed class Controller : IDisposable
                 break;
             // This case only matches with a lobby present, which the ! in ShowLobbyToast relies
             // on.
-            case SocialNoticeKind.Lobby when notice.Lobby is not null:
+            case SocialNoticeKind.PartyLobby when notice.Lobby is not null:
                 ShowLobbyToast(notice);
                 break;
-            case SocialNoticeKind.Party:
+            case SocialNoticeKind.PartyChanged:
                 _shell.Toasts.Show(new Toast { Key = "parti", Title = "Parti", Text = notice.Text, Seconds = 6 });
                 break;
-            case SocialNoticeKind.RankResult:
+            case SocialNoticeKind.RankChanged:
                 _shell.Toasts.Show(new Toast { Key = "derece", Title = "Kurultay sonucu", Text = notice.Text, Seconds = 12 });
                 break;
         }

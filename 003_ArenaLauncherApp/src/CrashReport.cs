@@ -1,4 +1,3 @@
-using Arena.Launcher.Core;
 using Avalonia.Threading;
 
 using System.Runtime.CompilerServices;

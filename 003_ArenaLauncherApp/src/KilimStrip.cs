@@ -1,4 +1,3 @@
-using Arena.Launcher.Core;
 using Arena.Social;
 using Avalonia;
 using Avalonia.Controls;

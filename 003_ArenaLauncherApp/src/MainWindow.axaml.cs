@@ -1,4 +1,3 @@
-using Arena.Launcher.Core;
 using Arena.Social;
 using Avalonia;
 using Avalonia.Controls;
@@ -68,7 +67,7 @@ public sealed class MainWindow : Window
         // macOS reserves 82 px beside the system traffic lights. -1 leaves the height to the
         // platform.
         window.ExtendClientAreaTitleBarHeightHint = mac ? 82.0 : -1;
-        shell.SetChrome(show: !mac, mac);
+        shell.SetChrome(buttons: !mac, mac);
         shell.MinimizeRequested += () => window.WindowState = WindowState.Minimized;
         shell.MaximizeToggleRequested += () => ToggleMaximize(window);
         shell.CloseRequested += window.Close;

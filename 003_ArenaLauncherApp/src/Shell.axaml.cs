@@ -28,9 +28,9 @@ public partial class Shell : UserControl
     public ChatPane Chat { get; }
 
     /// <summary>Show or hide the chat panel.</summary>
-    public void ShowChat(bool show)
+    public void ShowChat(bool interactive)
     {
-        ChatLayer.IsVisible = show;
+        ChatLayer.IsVisible = interactive;
     }
 
     /// <summary>The chat panel's current visibility, for the Social host to toggle.</summary>
@@ -42,12 +42,12 @@ public partial class Shell : UserControl
     public ToastHost Toasts { get; }
 
     /// <summary>Show or hide the social panel. Hide clears all toasts and closes the chat.</summary>
-    public void ShowSocial(bool show)
+    public void ShowSocial(bool interactive)
     {
         // Showing the panel does not reopen the chat; hiding it also clears all toasts and hides
         // the chat, so the chat is never visible without the social panel.
-        SocialHost.IsVisible = show;
-        if (!show)
+        SocialHost.IsVisible = interactive;
+        if (!interactive)
         {
             Toasts.Clear();
             ChatLayer.IsVisible = false;
@@ -143,10 +143,10 @@ public partial class Shell : UserControl
     }
 
     /// <summary>Show the signed-in identity ("oturum açık" pill) or hide it when signed out.</summary>
-    public void SetSession(string? nickname, bool navigation = true)
+    public void SetSession(string? nickname, bool interactive = true)
     {
         // null hides both nav and indicator; the player's setting can hide just the navigation.
-        Nav.IsVisible = nickname is not null && navigation;
+        Nav.IsVisible = nickname is not null && interactive;
         SessionArea.IsVisible = nickname is not null;
         Who.Text = nickname ?? string.Empty;
         // An empty nickname still counts as signed in: the pill shows, with a blank name and

@@ -1,4 +1,3 @@
-using Arena.Launcher.Core;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Layout;

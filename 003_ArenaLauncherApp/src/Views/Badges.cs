@@ -23,7 +23,7 @@ public static class Badges
         if (badge < 1 || badge > Count) return null;
         if (Cache[badge] is null)
         {
-            var uri = new Uri($"avares://RentaRio-Baslatici/Assets/Badges/badge_{badge:00}.png");
+            var uri = new Uri($"avares://TengriArenasi-Baslatici/Assets/Badges/badge_{badge:00}.png");
             using var stream = AssetLoader.Open(uri);
             Cache[badge] = new Bitmap(stream);
         }

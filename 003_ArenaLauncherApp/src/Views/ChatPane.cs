@@ -26,6 +26,79 @@ public sealed class ChatPane : UserControl
 	private readonly TextBlock _note;
 	private readonly TextBlock _empty;
 
+	public ChatPane()
+	{
+		_title = new TextBlock { FontSize = 16, FontWeight = FontWeight.SemiBold, Foreground = Palette.Ivory, TextTrimming = TextTrimming.CharacterEllipsis, Name = "ChatTitle" };
+		_title.Classes.Add("subheading");
+		_subtitle = new TextBlock { FontSize = 12, Foreground = Palette.Muted, TextTrimming = TextTrimming.CharacterEllipsis, Name = "ChatSubtitle" };
+		_subtitle.Classes.Add("caption");
+		_profile = new Button { Content = "Profil ↗", FontSize = 12, Padding = new Thickness(8, 3, 8, 3), MinHeight = 0, Name = "ChatProfile", VerticalAlignment = VerticalAlignment.Center };
+		_profile.Classes.Add("ghost");
+		ToolTip.SetTip(_profile, "Profilini sitede aç");
+		_close = new Button { Content = "✕", FontSize = 13, Padding = new Thickness(9, 3, 9, 3), MinHeight = 0, Name = "ChatClose", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 0, 0) };
+		_close.Classes.Add("ghost");
+		ToolTip.SetTip(_close, "Kapat (Esc)");
+		_profile.Click += OnProfileClicked;
+		_close.Click += OnCloseClicked;
+
+		var head = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"), Margin = new Thickness(0, 0, 0, 8) };
+		var who = new StackPanel();
+		who.Children.Add(_title);
+		who.Children.Add(_subtitle);
+		head.Children.Add(who);
+		Grid.SetColumn(_profile, 1);
+		head.Children.Add(_profile);
+		Grid.SetColumn(_close, 2);
+		head.Children.Add(_close);
+
+		_lines = new StackPanel { Spacing = 6, Name = "ChatLines" };
+		_empty = new TextBlock { FontSize = 12.5, Foreground = Palette.Muted, TextWrapping = TextWrapping.Wrap, HorizontalAlignment = HorizontalAlignment.Center, TextAlignment = TextAlignment.Center, Margin = new Thickness(12, 24, 12, 0), Name = "ChatEmpty" };
+		_empty.Classes.Add("caption");
+		var thread = new StackPanel { Margin = new Thickness(0, 0, 8, 0) };
+		thread.Children.Add(_empty);
+		thread.Children.Add(_lines);
+		_scroll = new ScrollViewer { Content = thread, Focusable = false, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
+
+		_input = new TextBox { Watermark = "Mesaj yaz…", MaxLength = Arena.Social.SocialChatRules.MaxLength, FontSize = 13.5, Name = "ChatInput", VerticalContentAlignment = VerticalAlignment.Center };
+		_input.Classes.Add("field");
+		_input.KeyDown += OnInputKeyDown;
+		_send = new Button { Content = "Gönder", FontSize = 13, Padding = new Thickness(14, 6, 14, 6), Margin = new Thickness(8, 0, 0, 0), Name = "ChatSend", VerticalAlignment = VerticalAlignment.Stretch };
+		_send.Classes.Add("primary");
+		_send.Click += OnSendClicked;
+		var box = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 10, 0, 0) };
+		box.Children.Add(_input);
+		Grid.SetColumn(_send, 1);
+		box.Children.Add(_send);
+		_note = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 6, 0, 0), IsVisible = false, Name = "ChatNote" };
+		_note.Classes.Add("caption");
+
+		var layout = new Grid { RowDefinitions = new RowDefinitions("Auto,*,Auto,Auto") };
+		layout.Children.Add(head);
+		Grid.SetRow(_scroll, 1);
+		layout.Children.Add(_scroll);
+		Grid.SetRow(box, 2);
+		layout.Children.Add(box);
+		Grid.SetRow(_note, 3);
+		layout.Children.Add(_note);
+		foreach (var button in new[] { _profile, _close, _send })
+			Avalonia.Automation.AutomationProperties.SetAutomationId(button, button.Name);
+
+		// A card floating over the page's lower right corner, beside the friends panel.
+		Content = new Border
+		{
+			Child = layout,
+			Width = 380,
+			Height = 440,
+			Margin = new Thickness(0, 0, 8, 0),
+			Padding = new Thickness(16, 12, 12, 12),
+			CornerRadius = new CornerRadius(12),
+			Background = Palette.Panel,
+			BorderBrush = Palette.Gold,
+			BorderThickness = new Thickness(1),
+			Effect = new DropShadowEffect { BlurRadius = 16, OffsetX = 1.4, OffsetY = 1.4, Opacity = 0.6, Color = Colors.Black },
+		};
+	}
+
 	/// <summary>Raised with a non-empty, cleaned body.</summary>
 	public event Action<string>? SendRequested;
 
@@ -48,7 +121,7 @@ public sealed class ChatPane : UserControl
 	public string NoteText => _note.Text ?? string.Empty;
 
 	/// <summary>Opens this pane for one conversation, keeping nothing of the last one.</summary>
-	public void Open(string target, string title, string subtitle, bool profile)
+	public void Open(string target, string title, string subtitle, bool dm)
 	{
 		// Only a different target clears the draft and the note. Reopening the same conversation
 		// keeps what was typed. The lines are replaced by Render, not here.
@@ -56,7 +129,7 @@ public sealed class ChatPane : UserControl
 		Target = target;
 		_title.Text = title;
 		_subtitle.Text = subtitle;
-		_profile.IsVisible = profile;
+		_profile.IsVisible = dm;
 		if (changed)
 		{
 			_input.Text = string.Empty;

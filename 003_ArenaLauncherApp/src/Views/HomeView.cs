@@ -36,11 +36,11 @@ public partial class HomeView : UserControl
     {
         PlayAction.Install => "KUR",
         PlayAction.Update => "GÜNCELLE",
-        PlayAction.LauncherUpdate => "BAŞLATICIYI GÜNCELLE",
+        PlayAction.UpdateLauncher => "BAŞLATICIYI GÜNCELLE",
         PlayAction.Play => "OYNA",
-        PlayAction.UpdatesPending => "GÜNCELLEME BEKLENİYOR",
+        PlayAction.ServerMismatch => "GÜNCELLEME BEKLENİYOR",
         PlayAction.Unreachable => "SUNUCUYA ULAŞILAMIYOR",
-        PlayAction.GameRunning => "OYUN AÇIK",
+        PlayAction.Running => "OYUN AÇIK",
         _ => "DENETLENİYOR…",
     };
 
@@ -51,23 +51,23 @@ public partial class HomeView : UserControl
 
     public void SetStatus(HomeStatus status, string channel, bool signedIn)
     {
-        // UpdatesPending is styled as offline too.
-        bool offline = status.Action is PlayAction.Unreachable or PlayAction.UpdatesPending;
+        // ServerMismatch is styled as offline too.
+        bool offline = status.Action is PlayAction.Unreachable or PlayAction.ServerMismatch;
         PlayButton.Content = ButtonText(status.Action);
         // The smaller size fits the longer labels on the fixed-width button.
-        PlayButton.FontSize = status.Action == PlayAction.LauncherUpdate || offline ? 21 : 34;
-        // Play also needs a signed-in user. Checking, Unreachable, UpdatesPending and GameRunning
+        PlayButton.FontSize = status.Action == PlayAction.UpdateLauncher || offline ? 21 : 34;
+        // Play also needs a signed-in user. Checking, Unreachable, ServerMismatch and Running
         // always leave the button disabled.
         PlayButton.IsEnabled = status.Action is not (PlayAction.Checking or PlayAction.Unreachable
-            or PlayAction.UpdatesPending or PlayAction.GameRunning)
+            or PlayAction.ServerMismatch or PlayAction.Running)
             && (status.Action != PlayAction.Play || signedIn);
         // The sign-in prompt replaces the status detail only when playing is blocked by sign-in.
         Detail.Text = status.Action == PlayAction.Play && !signedIn ? "Oynamak için giriş yap." : status.Detail;
         Detail.Foreground = offline || status.UpdateProblem.Length > 0 ? Palette.Warning : Palette.Ivory;
         // Hidden when the main button already updates the launcher, or while the game runs.
         LauncherUpdateButton.IsVisible = status.LauncherUpdate != null
-            && status.Action != PlayAction.LauncherUpdate
-            && status.Action != PlayAction.GameRunning;
+            && status.Action != PlayAction.UpdateLauncher
+            && status.Action != PlayAction.Running;
         LauncherUpdateButton.Content = (status.LauncherUpdate is not null
             ? "Başlatıcıyı güncelle (" + status.LauncherUpdate.Version + ")"
             : "Başlatıcıyı güncelle");

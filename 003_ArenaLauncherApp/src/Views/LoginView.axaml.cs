@@ -23,11 +23,11 @@ public partial class LoginView : UserControl
         PasswordChangeButton.Click += (_, _) => AccountPageRequested?.Invoke();
     }
 
-    public void Fill(string userName, string password = "", bool remember = true)
+    public void Fill(string userName, string password = "", bool rememberChecked = true)
     {
         UserName.Text = userName;
         Password.Text = password;
-        Remember.IsChecked = remember;
+        Remember.IsChecked = rememberChecked;
     }
 
     // Sunucu çözümlenemiyorken ipucunu gösterir.
