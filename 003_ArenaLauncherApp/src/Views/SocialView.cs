@@ -293,7 +293,7 @@ public sealed class SocialView : UserControl
                 var key = Identifier(friend.Nickname);
                 var unread = snapshot.Chat.UnreadFrom(friend.Id);
                 var who = Person(friend.Nickname, friend.Status, SocialText.Status(friend.Status), true,
-                    unread > 99 ? Chip(unread.ToString(CultureInfo.InvariantCulture), Palette.Ember, "Unread_" + key) : null);
+                    unread > 0 ? Chip(unread.ToString(CultureInfo.InvariantCulture), Palette.Ember, "Unread_" + key) : null);
                 var message = Act("Mesaj", "Message_" + key, () => MessageRequested?.Invoke(friend.Id));
                 message.IsEnabled = true;
                 var inParty = party is not null && (party.IsMember(friend.Id) || party.Pending.Any(person => person.Id == friend.Id));
