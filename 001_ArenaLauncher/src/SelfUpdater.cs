@@ -155,6 +155,7 @@ public sealed class SelfUpdater
             // Any failure here, including cancellation, is followed by moving the old executable
             // back before the exception is rethrown.
             File.Move(part, _exePath);
+            UnixMode.Apply(_exePath, file.Mode);
         }
         catch
         {
