@@ -344,7 +344,6 @@ namespace Arena.Social
             UriBuilder builder = new UriBuilder(address);
             if (builder.Scheme == Uri.UriSchemeHttp) builder.Scheme = "ws";
             else if (builder.Scheme == Uri.UriSchemeHttps) builder.Scheme = "wss";
-            builder.Port = address.IsDefaultPort ? -1 : address.Port;
             ClientWebSocket socket = new ClientWebSocket();
             if (!string.IsNullOrEmpty(accessToken))
             {

@@ -16,7 +16,6 @@ public sealed class Account
     public string Nickname = string.Empty;
     public byte[] Salt = [];
     public byte[] Hash = [];
-    public byte[] RecoveryHash = [];
     public DateTimeOffset NicknameSetAt;
     public readonly List<DateTimeOffset> Failures = [];
     public readonly Ladder Trio = new(SocialModes.Trio), Duo = new(SocialModes.Duo);
@@ -66,9 +65,7 @@ public sealed partial class StubState(StubOptions options, Microsoft.AspNetCore.
 
     public static DateTimeOffset Now => DateTimeOffset.UtcNow;
 
-    public static string Token(int bytes = 32) => Base64Url(RandomNumberGenerator.GetBytes(bytes));
-
-    static string Base64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    public static string Token() => System.Buffers.Text.Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
 
     public Account? ByUserName(string name)
         => Accounts.Values.FirstOrDefault(a => string.Equals(a.UserName, name, StringComparison.OrdinalIgnoreCase));
@@ -288,7 +285,7 @@ public static class AccountServer
                 var account = new Account
                 {
                     Id = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8)), UserName = user, Nickname = nickname,
-                    Salt = salt, Hash = hash, RecoveryHash = Hash(recovery, salt), NicknameSetAt = StubState.Now,
+                    Salt = salt, Hash = hash, NicknameSetAt = StubState.Now,
                 };
                 state.Accounts[account.Id] = account;
                 return Results.Json(state.Issue(account, new Session(account.Id, false), recovery));

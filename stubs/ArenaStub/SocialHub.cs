@@ -436,8 +436,8 @@ public sealed partial class StubState
 
     // ---- chat
 
-    static long Order(SocialChatMessage message)
-        => long.TryParse(message.Id.AsSpan(2), NumberStyles.None, CultureInfo.InvariantCulture, out var n) ? n : long.MaxValue;
+    static long Order(string id)
+        => long.TryParse(id.AsSpan(2), NumberStyles.None, CultureInfo.InvariantCulture, out var n) ? n : long.MaxValue;
 
     public async Task<Reply> ChatSendAsync(Account me, string channel, string target, string text)
     {
@@ -485,8 +485,8 @@ public sealed partial class StubState
     public Reply ChatHistory(Account me, string friendId, string before)
     {
         if (!me.Friends.Contains(friendId)) return Fail("not_friend", "Bu oyuncu arkadaş listende değil.");
-        var limit = before.StartsWith("d_", StringComparison.Ordinal) ? Order(new SocialChatMessage { Id = before }) : long.MaxValue;
-        var page = (_dms.GetValueOrDefault(Key(me.Id, friendId)) ?? []).Where(m => Order(m) < limit)
+        var limit = before.StartsWith("d_", StringComparison.Ordinal) ? Order(before) : long.MaxValue;
+        var page = (_dms.GetValueOrDefault(Key(me.Id, friendId)) ?? []).Where(m => Order(m.Id) < limit)
             .TakeLast(SocialChatRules.HistoryPage).Select(m => (object)SocialLoopback.ToData(m)).ToList();
         return Ok(data: new Dictionary<string, object> { ["messages"] = page });
     }
