@@ -9,7 +9,6 @@ public sealed class ApiException : Exception
     {
         Code = code ?? string.Empty;
         Status = status;
-        RetryAfter = retryAfter;
     }
 
     /// <summary>Sunucunun hata kodu (<c>rate_limited</c>, <c>signed_out</c>...).</summary>
@@ -17,9 +16,6 @@ public sealed class ApiException : Exception
 
     /// <summary>HTTP durum kodu; sunucuya ulaşılamadıysa 0.</summary>
     public int Status { get; }
-
-    /// <summary>Yeniden denemeden önce beklenecek saniye; bilinmiyorsa 0.</summary>
-    public int RetryAfter { get; }
 
     public bool IsNetwork => Code == "network";
 }

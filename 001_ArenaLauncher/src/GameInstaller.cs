@@ -121,7 +121,6 @@ public sealed class GameInstaller
             meter.FileDone(file.Size);
         }
 
-        Directory.CreateDirectory(DownloadDirectory);
         // Bytes already in part files count as done, so a resumed download starts where it stopped.
         var resumed = fetch.DistinctBy(file => file.Sha256)
             .Sum(file => File.Exists(PartPath(file)) ? Math.Min(file.Size, new FileInfo(PartPath(file)).Length) : 0);
@@ -226,7 +225,7 @@ public sealed class GameInstaller
     /// Walks by hand: the recursive enumeration follows links to folders and would count the
     /// target twice. Links are skipped, entries that vanish or can't be read count as 0.
     /// </summary>
-    private static long SizeOf(DirectoryInfo folder)
+    internal static long SizeOf(DirectoryInfo folder)
     {
         var total = 0L;
         try

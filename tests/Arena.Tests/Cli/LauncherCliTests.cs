@@ -297,7 +297,8 @@ public sealed class LauncherCliTests
             var folder = Path.Combine(stub.Releases, "launcher", "stable", LauncherPlatform.CurrentLauncher, "999.0.0");
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "TengriArenasi-Baslatici"), "yeni başlatıcı");
-            File.SetUnixFileMode(Path.Combine(folder, "TengriArenasi-Baslatici"), (UnixFileMode)0b111_101_101);
+            if (!OperatingSystem.IsWindows())
+                File.SetUnixFileMode(Path.Combine(folder, "TengriArenasi-Baslatici"), (UnixFileMode)0b111_101_101);
             File.WriteAllText(Path.Combine(folder, "release.json"), "{\"executable\":\"TengriArenasi-Baslatici\"}");
             Assert.Equal("999.0.0", (await stub.RunAsync("status"))["baslatici_guncellemesi"]);
 
@@ -307,7 +308,8 @@ public sealed class LauncherCliTests
             Assert.Equal(launcher, result["yeni_exe"]);
             Assert.Equal(Encoding.UTF8.GetByteCount("yeni başlatıcı").ToString(), result["indirilen_bayt"]);
             Assert.Equal("yeni başlatıcı", File.ReadAllText(launcher));
-            Assert.True(File.GetUnixFileMode(launcher).HasFlag(UnixFileMode.UserExecute));
+            if (!OperatingSystem.IsWindows())
+                Assert.True(File.GetUnixFileMode(launcher).HasFlag(UnixFileMode.UserExecute));
             Assert.Equal("eski başlatıcı", File.ReadAllText(launcher + SelfUpdater.OldSuffix));
         }
         finally
