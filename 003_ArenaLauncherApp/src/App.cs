@@ -78,7 +78,6 @@ public sealed class App : Application
 
     private void Listen(MainWindow window)
     {
-        if (_lock is null) return;
         try
         {
             // Çöken bir önceki açılıştan kalan soket dosyası bağlanmayı engellemesin; kilit bizde.
@@ -106,7 +105,7 @@ public sealed class App : Application
         catch (Exception problem) when (problem is SocketException or IOException or UnauthorizedAccessException)
         {
             // Soket yoksa ikinci açılış pencereyi öne getiremez ama kilit yine tek başlatıcı bırakır.
-            if (Paths is not null) Log.Write(Paths, "tek başlatıcı soketi açılamadı: " + problem.Message);
+            Log.Write(Paths!, "tek başlatıcı soketi açılamadı: " + problem.Message);
         }
     }
 

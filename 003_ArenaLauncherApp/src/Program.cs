@@ -55,8 +55,6 @@ public static class Program
         : !installedLocation ? StartMode.Install
         : StartMode.Normal;
 
-    public static AppBuilder BuildAvaloniaApp() => BuildAvaloniaApp(() => new App());
-
     private static AppBuilder BuildAvaloniaApp(Func<App> app) =>
         AppBuilder.Configure(app).UsePlatformDetect().LogToTrace();
 }

@@ -307,7 +307,6 @@ public sealed class SocialView : UserControl
                         Item("Engelle", "Block_" + key, () => BlockRequested?.Invoke(friend.Id)),
                     },
                 };
-                more.IsEnabled = _interactive;
                 _body.Children.Add(friend.Status != SocialStatus.Offline && !inParty
                     ? Row("Friend_" + key, who, message, Act("Davet", "Invite_" + key, () => InviteRequested?.Invoke(friend.Id)), more)
                     : Row("Friend_" + key, who, message, more));
@@ -384,17 +383,15 @@ public sealed class SocialView : UserControl
         };
         if (link)
         {
-            // The profile belongs to the bare nickname, without the "(sen)" mark.
-            var bare = nickname.EndsWith(" (sen)", StringComparison.Ordinal) ? nickname[..^6] : nickname;
             var button = new Button
             {
                 Content = name, Classes = { "name-link" }, Padding = new Thickness(0), MinHeight = 0,
                 Background = Brushes.Transparent, BorderThickness = new Thickness(0),
-                Cursor = new Cursor(StandardCursorType.Hand), Name = "Profil_" + Identifier(bare),
+                Cursor = new Cursor(StandardCursorType.Hand), Name = "Profil_" + Identifier(nickname),
             };
             AutomationProperties.SetAutomationId(button, button.Name);
             ToolTip.SetTip(button, "Profilini sitede aç");
-            button.Click += (_, _) => ProfileRequested?.Invoke(bare);
+            button.Click += (_, _) => ProfileRequested?.Invoke(nickname);
             top.Children.Add(button);
         }
         else

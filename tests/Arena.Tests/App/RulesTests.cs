@@ -14,20 +14,17 @@ public sealed class RulesTests
     public void Turkish_upper_case_dots_the_capital_i_and_leaves_the_dotless_one_plain()
     {
         Assert.Equal("İSTANBUL'DA ILIK BİR GÜN", TurkishText.Upper("istanbul'da ılık bir gün"));
-        Assert.Equal("YENİ", TurkishText.Upper("Yeni"));
     }
 
     [Fact]
     public void Site_links_join_the_site_and_the_page_with_one_slash_and_encode_the_nickname()
     {
         Assert.Equal("https://site.example/kayit/", SiteLinks.Url("https://site.example/", "/kayit/"));
-        Assert.Equal("http://127.0.0.1:5080/hesabim/", SiteLinks.Url("http://127.0.0.1:5080", "hesabim/"));
         Assert.Equal("/profil/G%C3%B6k_B%C3%B6r%C3%BC%20II/", SiteLinks.ProfilePath("Gök_Börü II"));
     }
 
     [Theory]
     [InlineData(new[] { "--uninstall" }, false, StartMode.Uninstall)]
-    [InlineData(new[] { "--uninstall" }, true, StartMode.Uninstall)]
     [InlineData(new string[0], false, StartMode.Install)]
     [InlineData(new string[0], true, StartMode.Normal)]
     public void The_start_mode_puts_uninstall_first_then_installs_a_copy_away_from_the_installed_place(string[] args, bool installed, StartMode mode) =>

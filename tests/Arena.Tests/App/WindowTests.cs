@@ -24,7 +24,7 @@ public sealed class TestLauncher : IDisposable
     public TestLauncher(StartMode mode = StartMode.Normal, string? exe = null)
     {
         Directory = Path.Combine(Path.GetTempPath(), "arena-app-" + Guid.NewGuid().ToString("N"));
-        Copy(Path.Combine(RepositoryRoot(), "stubs", "releases"), Releases);
+        Copy(AppSocial.StubServer.Releases, Releases);
         _stub = Task.Run(() => ArenaStub.StubHost.StartAsync("http://127.0.0.1:0", Releases)).GetAwaiter().GetResult();
         Url = _stub.Urls.First().TrimEnd('/');
         Paths = new LauncherPaths(Path.Combine(Directory, "kok"));
@@ -121,14 +121,6 @@ public sealed class TestLauncher : IDisposable
         Task.Run(async () => await _stub.DisposeAsync()).GetAwaiter().GetResult();
         try { System.IO.Directory.Delete(Directory, true); }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
-    }
-
-    private static string RepositoryRoot()
-    {
-        var dir = AppContext.BaseDirectory;
-        while (!System.IO.Directory.Exists(Path.Combine(dir, "stubs", "releases")))
-            dir = Path.GetDirectoryName(dir) ?? throw new DirectoryNotFoundException("stubs/releases");
-        return dir;
     }
 
     private static void Copy(string source, string target)

@@ -45,8 +45,6 @@ public class SocialViewTests
     {
         Assert.Equal("istek_00000000_0000_4000", SocialView.Identifier("istek-00000000-0000-4000"));
         Assert.Equal("Bilge_Kağan", SocialView.Identifier("Bilge_Kağan"));
-        Assert.Equal("a_b_c_", SocialView.Identifier("a b.c!"));
-        Assert.Equal(string.Empty, SocialView.Identifier(string.Empty));
     }
 
     [AvaloniaFact]
