@@ -42,7 +42,7 @@ public sealed class StubHarness : IAsyncDisposable
     public static async Task<StubHarness> StartAsync(string? launcherLocation = null)
     {
         var directory = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "arena-cli-" + Guid.NewGuid().ToString("N"));
-        CopyTree(System.IO.Path.Combine(RepositoryRoot(), "stubs", "releases"), System.IO.Path.Combine(directory, "releases"));
+        CopyTree(Arena.Tests.AppSocial.StubServer.Releases, System.IO.Path.Combine(directory, "releases"));
         var app = await StubHost.StartAsync("http://127.0.0.1:0", System.IO.Path.Combine(directory, "releases"));
         return new StubHarness(directory, app, launcherLocation);
     }
@@ -92,14 +92,6 @@ public sealed class StubHarness : IAsyncDisposable
         _http.Dispose();
         try { System.IO.Directory.Delete(Directory, recursive: true); }
         catch (IOException) { }
-    }
-
-    private static string RepositoryRoot()
-    {
-        var dir = AppContext.BaseDirectory;
-        while (!System.IO.Directory.Exists(System.IO.Path.Combine(dir, "stubs", "releases")))
-            dir = System.IO.Path.GetDirectoryName(dir) ?? throw new DirectoryNotFoundException("stubs/releases");
-        return dir;
     }
 
     private static void CopyTree(string source, string target)
