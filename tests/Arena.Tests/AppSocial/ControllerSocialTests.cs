@@ -178,9 +178,9 @@ public sealed class ControllerSocialTests(StubServer stub) : IClassFixture<StubS
         Click(b.Shell.Chat, "ChatSend");
         Until(() => a.Shell.Chat.LineCount == 2, "yanıt");
         Assert.Equal("Var, 21:00 gibi.", a.Shell.Chat.LineText(1));
-        // The conversation was open on screen: no toast and no count for it.
+        // The conversation was open on screen: no toast, and the hub's count for it is read at once.
         Assert.False(Toast(a, "mesaj-" + b.Id));
-        Assert.False(Has(Panel(a), "Unread_" + a.Key(b.Nickname)));
+        Until(() => !Has(Panel(a), "Unread_" + a.Key(b.Nickname)), "açık konuşma okundu");
     }
 
     [AvaloniaFact]
@@ -260,10 +260,14 @@ public sealed class ControllerSocialTests(StubServer stub) : IClassFixture<StubS
             Find<TextBlock>(b.Shell.Toasts, "ToastText_parti_lobisi").Text);
         Assert.False(Toast(a, "parti-lobisi"));
 
+        // The window is closed only after the game's exit has reached it.
+        var exited = false;
+        b.Core.Game.Exited += _ => Dispatcher.UIThread.Post(() => exited = true);
         Click(b.Shell.Toasts, "ToastPrimary_parti_lobisi");
         string[] started = [];
         Until(() => (started = Directory.GetFiles(b.Core.Paths.GameDirectory, "arguments.log", SearchOption.AllDirectories)).Length > 0, "oyun açıldı");
         Until(() => File.ReadAllText(started[0]).Contains('\n'), "oyunun satırı");
         Assert.Contains("-arenaJoinLobby KRLT42", File.ReadAllText(started[0]));
+        Until(() => exited, "oyun kapandı");
     }
 }
