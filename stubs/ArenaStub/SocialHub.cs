@@ -3,8 +3,11 @@
 // query or Bearer header). Friends and presence, requests, blocks, a party with pending invitees
 // and lobby, expiring invites, DMs and party chat with unread counts and history pages. Method
 // names and arguments are those SocialClient invokes; each answers {ok, code, message, data}.
+// The game's calls: a queue that never finds a match (matchmaking is a game server's), reports
+// kept in memory, one game settings document per account with a revision.
 // After a change "snapshot" (the shape SocialLoopback.ToJson writes) goes to every account
-// concerned, "chat" for each new line, "presence" when an account's status changes.
+// concerned, "chat" for each new line, "presence" when an account's status changes, "settings"
+// to an account's connections when its game settings change.
 using System.Globalization;
 using System.Text.Json;
 using Arena.Social;
@@ -30,6 +33,9 @@ public sealed class Invite
 
 public sealed record Reply(bool Ok, string Code, string Message, object? Data = null);
 
+/// <summary>A report of a player (Subject: nickname) or a chat line (Subject: message id).</summary>
+public sealed record Report(string By, string Kind, string Subject, string Reason, DateTimeOffset At);
+
 public sealed partial class StubState
 {
     public const int MaxFriends = 200;
@@ -46,11 +52,14 @@ public sealed partial class StubState
     readonly Dictionary<string, Link> _links = new(StringComparer.Ordinal);
     readonly List<Invite> _invites = [];
     readonly Dictionary<string, List<SocialChatMessage>> _dms = new(StringComparer.Ordinal);
+    readonly Dictionary<string, SocialQueue> _queues = new(StringComparer.Ordinal);
+    readonly Dictionary<string, SocialGameSettings> _settings = new(StringComparer.Ordinal);
+    public readonly List<Report> Reports = [];
     long _serial;
 
     static Reply Ok(string message = "", object? data = null) => new(true, string.Empty, message, data);
     public static Reply Fail(string code, string message) => new(false, code, message);
-    public static Reply Plain() => Fail("unsupported", "Bu işlem oyundan yapılır; bu sunucu onu yürütmez.");
+    public static Reply NoMatch() => Fail("no_match", "Bulunmuş bir maç yok.");
 
     Account? Other(string? id) => id is null ? null : Accounts.GetValueOrDefault(id);
     static SocialPerson Person(Account a) => new() { Id = a.Id, Nickname = a.Nickname };
@@ -64,6 +73,7 @@ public sealed partial class StubState
             .Select(l => l.Activity.Length > 0 ? l.Activity : l.Game ? SocialNames.Game : string.Empty).ToList();
         if (activities.Count == 0) return SocialStatus.Offline;
         return activities.Contains(SocialNames.Match) ? SocialStatus.InMatch
+            : _queues.GetValueOrDefault(id)?.InQueue == true ? SocialStatus.InQueue
             : activities.Contains(SocialNames.Lobby) ? SocialStatus.InLobby
             : activities.Contains(SocialNames.Game) ? SocialStatus.InGame : SocialStatus.Online;
     }
@@ -81,7 +91,7 @@ public sealed partial class StubState
         {
             Self = Person(a), Status = StatusOf(a.Id), MaxFriends = MaxFriends,
             GameConnected = _links.Values.Any(l => l.AccountId == a.Id && l.Game),
-            Rank = a.Trio.ToRank(), Rank2v2 = a.Duo.ToRank(),
+            Rank = a.Trio.ToRank(), Rank2v2 = a.Duo.ToRank(), Queue = _queues.GetValueOrDefault(a.Id) ?? new(),
         };
         snapshot.Friends.AddRange(a.Friends.Select(Other).OfType<Account>().OrderBy(f => f.Nickname, StringComparer.Ordinal).Select(Friend));
         snapshot.Incoming.AddRange(Accounts.Values.Where(o => o.Outgoing.ContainsKey(a.Id)).Select(o => Request(o, o.Outgoing[a.Id])));
@@ -148,6 +158,8 @@ public sealed partial class StubState
         var before = StatusOf(link.AccountId);
         _links.Remove(connectionId);
         if (Other(link.AccountId) is not { } account) return;
+        // Nobody searches offline: the last connection going takes the account out of the queue.
+        if (StatusOf(account.Id) == SocialStatus.Offline && _queues.GetValueOrDefault(account.Id) is { } queue) queue.State = "idle";
         if (StatusOf(account.Id) != before) await PresenceAsync(account);
         await PushAsync([account.Id]);
     }
@@ -180,6 +192,8 @@ public sealed partial class StubState
             other.Unread.Remove(account.Id);
         }
         foreach (var key in _dms.Keys.Where(k => k.Split('|').Contains(account.Id)).ToList()) _dms.Remove(key);
+        _queues.Remove(account.Id);
+        _settings.Remove(account.Id);
         Accounts.Remove(account.Id);
         foreach (var link in _links.Values.Where(l => l.AccountId == account.Id).ToList()) link.Context.Abort();
         concerned.Remove(account.Id);
@@ -512,6 +526,53 @@ public sealed partial class StubState
         await PushAsync([me.Id]);
         return Ok();
     }
+
+    // ---- the game's calls: queue, reports, game settings
+
+    async Task<Reply> QueueAsync(Account me, Action<SocialQueue> change)
+    {
+        var before = StatusOf(me.Id);
+        if (!_queues.TryGetValue(me.Id, out var queue)) _queues[me.Id] = queue = new SocialQueue();
+        change(queue);
+        if (StatusOf(me.Id) != before) await PresenceAsync(me);
+        await PushAsync([me.Id]);
+        return Ok();
+    }
+
+    /// <summary>Searching in the given mode (null: the last one) until left; no match is ever found.</summary>
+    public Task<Reply> QueueJoinAsync(Account me, string? mode)
+        => mode is not null && !SocialModes.All.Contains(mode) ? Task.FromResult(Fail("invalid", "Bu oyun modu yok."))
+            : QueueAsync(me, q => { q.State = "searching"; q.Mode = mode ?? q.Mode; });
+
+    public Task<Reply> QueueLeaveAsync(Account me) => QueueAsync(me, q => q.State = "idle");
+
+    public Task<Reply> QueuePrepickAsync(Account me, string heroId) => QueueAsync(me, q => q.Prepick = (heroId ?? string.Empty).Trim());
+
+    public Reply AddReport(Account me, string kind, string subject, string reason)
+    {
+        Reports.Add(new Report(me.Id, kind, subject ?? string.Empty, reason ?? string.Empty, Now));
+        return Ok("Şikâyetin alındı.");
+    }
+
+    /// <summary>What SocialGameSettings.Read reads; an account that never saved has no document at revision 0.</summary>
+    static object SettingsData(SocialGameSettings s) => new
+    {
+        settings = s.Json.Length > 0 ? JsonDocument.Parse(s.Json).RootElement : (JsonElement?)null,
+        revision = s.Revision, updatedAt = s.UpdatedAt,
+    };
+
+    public Reply GameSettings(Account me) => Ok(data: SettingsData(_settings.GetValueOrDefault(me.Id) ?? new()));
+
+    public async Task<Reply> SetGameSettingsAsync(Account me, string json, int baseRevision)
+    {
+        if (SocialGameSettings.Validate(json) is { Length: > 0 } problem) return Fail("invalid", "Ayarlar geçersiz: " + problem + ".");
+        var stored = _settings.GetValueOrDefault(me.Id) ?? new();
+        if (baseRevision != stored.Revision)
+            return Fail("stale_revision", "Ayarlar başka yerde değişti (sürüm " + stored.Revision + "); yeniden yükleyip dene.");
+        _settings[me.Id] = stored = new SocialGameSettings { Json = json, Revision = stored.Revision + 1, UpdatedAt = SocialHub.Iso(Now) };
+        await hub.Clients.Group(me.Id).SendAsync("settings", new { revision = stored.Revision, updatedAt = stored.UpdatedAt });
+        return Ok(data: SettingsData(stored));
+    }
 }
 
 public sealed class SocialHub(StubState state) : Hub
@@ -596,16 +657,16 @@ public sealed class SocialHub(StubState state) : Hub
     public Task<Reply> ChatMute(string id, bool muted) => Do(me => state.ChatMuteAsync(me, id, muted));
     public Task<Reply> ChatFilter(bool enabled) => Do(me => state.ChatFilterAsync(me, enabled));
 
-    // Calls the launcher never makes (the game's queue, pre-pick, reports, game settings).
-    public Reply QueueJoin() => StubState.Plain();
-    public Reply QueueLeave() => StubState.Plain();
-    public Reply QueueJoinMode(string mode) => StubState.Plain();
-    public Reply QueuePrepick(string heroId) => StubState.Plain();
-    public Reply QueueAccept() => StubState.Plain();
-    public Reply QueueDecline() => StubState.Plain();
-    public Reply QueueMatchLeft() => StubState.Plain();
-    public Reply ReportPlayer(string nickname, string reason) => StubState.Plain();
-    public Reply ChatReport(string messageId, string reason) => StubState.Plain();
-    public Reply GetGameSettings() => StubState.Plain();
-    public Reply SetGameSettings(string json, int baseRevision) => StubState.Plain();
+    // The game's calls: the queue never finds a match, so accept, decline and match-left are refused.
+    public Task<Reply> QueueJoin() => Do(me => state.QueueJoinAsync(me, null));
+    public Task<Reply> QueueJoinMode(string mode) => Do(me => state.QueueJoinAsync(me, mode));
+    public Task<Reply> QueueLeave() => Do(state.QueueLeaveAsync);
+    public Task<Reply> QueuePrepick(string heroId) => Do(me => state.QueuePrepickAsync(me, heroId));
+    public Reply QueueAccept() => StubState.NoMatch();
+    public Reply QueueDecline() => StubState.NoMatch();
+    public Reply QueueMatchLeft() => StubState.NoMatch();
+    public Task<Reply> ReportPlayer(string nickname, string reason) => Do(me => Task.FromResult(state.AddReport(me, "player", nickname, reason)));
+    public Task<Reply> ChatReport(string messageId, string reason) => Do(me => Task.FromResult(state.AddReport(me, "chat", messageId, reason)));
+    public Task<Reply> GetGameSettings() => Do(me => Task.FromResult(state.GameSettings(me)));
+    public Task<Reply> SetGameSettings(string json, int baseRevision) => Do(me => state.SetGameSettingsAsync(me, json, baseRevision));
 }
