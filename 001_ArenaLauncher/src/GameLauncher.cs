@@ -82,12 +82,17 @@ public sealed class GameLauncher
             // Yedek; işlemeyince ikinci başlatma iki oyun açar.
         }
 
+        // The caller may dispose the process it is handed, which ends that object's Exited, so the
+        // exit is watched on a handle of this launcher's own (the process itself once it is gone).
+        Process watch;
+        try { watch = Process.GetProcessById(process.Id); } catch (ArgumentException) { watch = process; }
         // Exited is only raised when this is set.
-        process.EnableRaisingEvents = true;
-        process.Exited += (_, _) =>
+        watch.EnableRaisingEvents = true;
+        watch.Exited += (_, _) =>
         {
             var code = 0;
-            // The exit code may be unavailable. Handlers then receive 0.
+            // The exit code may be unavailable. Handlers then receive 0. On unix only the starting
+            // object reads it, and only until its holder disposes it.
             try { code = process.ExitCode; } catch (InvalidOperationException) { }
             // The record is removed before handlers run, so IsRunning is false inside them.
             TryDeleteRunningFile();

@@ -173,10 +173,7 @@ public sealed class LauncherCore : IDisposable
         var arguments = new List<string>();
         if (Account.Nickname.Length > 0) arguments.AddRange([GameLauncher.NicknameSwitch, Account.Nickname]);
         if (extra is not null) arguments.AddRange(extra);
-        // The launcher keeps watching its own handle for the exit; the caller gets another one
-        // that it may dispose without ending that watch.
-        var started = Game.Start(code.Code, arguments);
-        try { return Process.GetProcessById(started.Id); } catch (ArgumentException) { return started; }
+        return Game.Start(code.Code, arguments);
     }
 
     /// <summary>Arka ucun arkadaş sunucusuna (ws/wss) bağlanacak istemci; başlatmak çağıranın işi.</summary>

@@ -239,6 +239,20 @@ public sealed class LauncherCliTests
     }
 
     [Fact]
+    public async Task Play_waits_for_the_game_and_passes_on_its_exit_code()
+    {
+        await using var stub = await StubHarness.StartAsync();
+        stub.Publish("1.0.1", folder => File.WriteAllText(Path.Combine(folder, "ArenaClient"), "#!/bin/sh\nsleep 1\nexit 3\n"));
+        await stub.RunAsync("update");
+        await stub.RegisterAsync();
+
+        var result = await stub.RunAsync("play -- -windowed");
+        Assert.Equal(1, result.Code);
+        Assert.Equal("3", result["oyun_cikis_kodu"]);
+        Assert.Equal("hayır", result["oyun_acik"]);
+    }
+
+    [Fact]
     public async Task Rank_reads_the_placement_and_the_ladder()
     {
         await using var stub = await StubHarness.StartAsync();
