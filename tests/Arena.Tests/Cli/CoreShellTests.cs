@@ -46,7 +46,7 @@ public sealed class CoreShellTests
 
             Directory.CreateDirectory(paths.GameDirectory);
             File.WriteAllText(paths.SettingsFile, "{}");
-            Assert.False(shell.Uninstall(removeGame: true, runningExe: installed));
+            Assert.False(shell.Uninstall(removeGame: true, runningExe: source));
             Assert.False(Directory.Exists(paths.LauncherDirectory));
             Assert.False(Directory.Exists(paths.GameDirectory));
             Assert.True(File.Exists(paths.SettingsFile));
@@ -54,6 +54,24 @@ public sealed class CoreShellTests
         finally
         {
             Directory.Delete(directory, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void Shell_installer_leaves_the_running_launchers_folder_until_this_process_exits()
+    {
+        var paths = new LauncherPaths(Path.Combine(Path.GetTempPath(), "arena-shell-" + Guid.NewGuid().ToString("N")));
+        Directory.CreateDirectory(paths.LauncherDirectory);
+        File.WriteAllText(paths.LauncherExe, "başlatıcı");
+        try
+        {
+            Assert.True(new ShellInstaller(paths).Uninstall(runningExe: paths.LauncherExe));
+            Thread.Sleep(500);
+            Assert.True(File.Exists(paths.LauncherExe));
+        }
+        finally
+        {
+            Directory.Delete(paths.Root, recursive: true);
         }
     }
 }
