@@ -207,6 +207,16 @@ public sealed class WindowTests
     }
 
     [AvaloniaFact]
+    public void The_download_bar_fills_as_far_as_the_percent_reads()
+    {
+        var home = new HomeView();
+        home.SetProgress(new UpdateProgress { Phase = "İndiriliyor", BytesTotal = 100, BytesDone = 86 });
+        var bar = TestLauncher.Find<ProgressBar>(home, "Bar");
+        Assert.Equal("%86", TestLauncher.Text(home, "Percent"));
+        Assert.Equal(0.86, bar.Value / bar.Maximum, 3);
+    }
+
+    [AvaloniaFact]
     public void Play_starts_the_game_and_the_window_comes_back_when_it_exits()
     {
         using var launcher = new TestLauncher();
