@@ -30,8 +30,8 @@ public partial class SettingsView : UserControl
         InitializeComponent();
         // Switching radios raises IsCheckedChanged on both buttons, so only the newly checked one
         // reports. That gives one request per switch.
-        StableChannel.IsCheckedChanged += (_, _) => { if (StableChannel.IsChecked == true) ChannelChanged(); };
-        TestChannel.IsCheckedChanged += (_, _) => { if (TestChannel.IsChecked == true) ChannelChanged(); };
+        StableChannel.IsCheckedChanged += (_, _) => { if (StableChannel.IsChecked == true) ChannelChanged("stable"); };
+        TestChannel.IsCheckedChanged += (_, _) => { if (TestChannel.IsChecked == true) ChannelChanged("test"); };
         Remember.IsCheckedChanged += (_, _) => RememberChanged();
         // Replaces the markup's Windows-specific uninstall note.
         if (OperatingSystem.IsMacOS()) UninstallNote.Text = "Başlatıcıyı (Uygulamalar klasöründen) ve istersen oyun dosyalarını ve oyun ayarlarını bu Mac'ten kaldırır. Aynı işlem başlatıcının uygulama menüsünden de açılır.";
@@ -79,11 +79,10 @@ public partial class SettingsView : UserControl
         UninstallButton.IsEnabled = !busy;
     }
 
-    private void ChannelChanged()
+    private void ChannelChanged(string channel)
     {
         if (_loading) return;
-        ChannelRequested?.Invoke(TestChannel.IsChecked == true
-            ? "test" : "stable");
+        ChannelRequested?.Invoke(channel);
     }
 
     private void RememberChanged()

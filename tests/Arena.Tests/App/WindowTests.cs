@@ -257,6 +257,9 @@ public sealed class WindowTests
         TestLauncher.Find<RadioButton>(settings, "TestChannel").IsChecked = true;
         TestLauncher.Until(() => !launcher.Controller.Busy, "kanal");
         Assert.Equal("test", LauncherSettings.Load(launcher.Paths.SettingsFile).Channel);
+        TestLauncher.Find<RadioButton>(settings, "StableChannel").IsChecked = true;
+        TestLauncher.Until(() => !launcher.Controller.Busy, "kanal");
+        Assert.Equal("stable", LauncherSettings.Load(launcher.Paths.SettingsFile).Channel);
     }
 
     [AvaloniaFact]
