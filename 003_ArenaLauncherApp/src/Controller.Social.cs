@@ -933,6 +933,7 @@ public sealed class Controller : IDisposable
         }
         UpdateSettings();
         _settings.SetStatus(string.Empty, StatusKind.Error, false);
+        _shell.SetSession(Core.Account.Nickname, true);
         _shell.Show(_settings);
     }
 

@@ -275,6 +275,20 @@ public sealed class WindowTests
     }
 
     [AvaloniaFact]
+    public void Cancel_on_the_uninstall_screen_from_settings_brings_the_signed_in_shell_back()
+    {
+        using var launcher = new TestLauncher();
+        launcher.SignedInHome();
+        TestLauncher.Click(launcher.Shell, "SettingsButton");
+        TestLauncher.Click(launcher.Shell.Current!, "UninstallButton");
+        TestLauncher.Click(Assert.IsType<InstallView>(launcher.Shell.Current), "CancelButton");
+        Assert.IsType<SettingsView>(launcher.Shell.Current);
+        Assert.True(launcher.Shell.FindControl<Control>("Nav")!.IsVisible);
+        Assert.True(launcher.Shell.FindControl<Control>("SessionArea")!.IsVisible);
+        Assert.Equal(launcher.Core.Account.Nickname, TestLauncher.Text(launcher.Shell, "Who"));
+    }
+
+    [AvaloniaFact]
     public void The_install_screen_copies_the_launcher_and_starts_the_installed_copy()
     {
         if (OperatingSystem.IsWindows()) return;
