@@ -207,6 +207,16 @@ public sealed class WindowTests
     }
 
     [AvaloniaFact]
+    public void The_download_bar_fills_as_far_as_the_percent_reads()
+    {
+        var home = new HomeView();
+        home.SetProgress(new UpdateProgress { Phase = "İndiriliyor", BytesTotal = 100, BytesDone = 86 });
+        var bar = TestLauncher.Find<ProgressBar>(home, "Bar");
+        Assert.Equal("%86", TestLauncher.Text(home, "Percent"));
+        Assert.Equal(0.86, bar.Value / bar.Maximum, 3);
+    }
+
+    [AvaloniaFact]
     public void Play_starts_the_game_and_the_window_comes_back_when_it_exits()
     {
         using var launcher = new TestLauncher();
@@ -247,6 +257,9 @@ public sealed class WindowTests
         TestLauncher.Find<RadioButton>(settings, "TestChannel").IsChecked = true;
         TestLauncher.Until(() => !launcher.Controller.Busy, "kanal");
         Assert.Equal("test", LauncherSettings.Load(launcher.Paths.SettingsFile).Channel);
+        TestLauncher.Find<RadioButton>(settings, "StableChannel").IsChecked = true;
+        TestLauncher.Until(() => !launcher.Controller.Busy, "kanal");
+        Assert.Equal("stable", LauncherSettings.Load(launcher.Paths.SettingsFile).Channel);
     }
 
     [AvaloniaFact]
@@ -259,6 +272,20 @@ public sealed class WindowTests
         Assert.Equal("Çıkış yapıldı.", TestLauncher.Text(launcher.Controller.LoginScreen!, "Status"));
         Assert.False(launcher.Core.Account.SignedIn);
         Assert.False(launcher.Shell.FindControl<Control>("Nav")!.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public void Cancel_on_the_uninstall_screen_from_settings_brings_the_signed_in_shell_back()
+    {
+        using var launcher = new TestLauncher();
+        launcher.SignedInHome();
+        TestLauncher.Click(launcher.Shell, "SettingsButton");
+        TestLauncher.Click(launcher.Shell.Current!, "UninstallButton");
+        TestLauncher.Click(Assert.IsType<InstallView>(launcher.Shell.Current), "CancelButton");
+        Assert.IsType<SettingsView>(launcher.Shell.Current);
+        Assert.True(launcher.Shell.FindControl<Control>("Nav")!.IsVisible);
+        Assert.True(launcher.Shell.FindControl<Control>("SessionArea")!.IsVisible);
+        Assert.Equal(launcher.Core.Account.Nickname, TestLauncher.Text(launcher.Shell, "Who"));
     }
 
     [AvaloniaFact]
