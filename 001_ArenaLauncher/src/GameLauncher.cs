@@ -115,12 +115,14 @@ public sealed class GameLauncher
                 try { if (!tracked.HasExited) return true; }
                 catch (InvalidOperationException) { }
             }
-            return FindRecorded() is not null;
+            using var recorded = FindRecorded();
+            return recorded is not null;
         }
     }
 
     private Process? FindRecorded()
     {
+        Process? process = null;
         try
         {
             if (!File.Exists(RunningFile)) return null;
@@ -128,7 +130,7 @@ public sealed class GameLauncher
                 File.ReadAllText(RunningFile, Encoding.UTF8));
             if (recorded is not null)
             {
-                var process = Process.GetProcessById(recorded.Pid);
+                process = Process.GetProcessById(recorded.Pid);
                 // Start times must differ by less than one second (10,000,000 ticks). Otherwise
                 // the id belongs to another process.
                 if (!process.HasExited
@@ -145,6 +147,7 @@ public sealed class GameLauncher
         }
         // A missing, unreadable, exited or mismatched record is deleted, so it cannot block later
         // starts.
+        process?.Dispose();
         TryDeleteRunningFile();
         return null;
     }

@@ -104,7 +104,8 @@ public sealed class UpdateSource
         // Kendi kendine tutarlı ama başka bir kanal/ürüne ait imzalı manifest reddedilir.
         if (manifest.Kind != kind)
             throw new UpdateException("Güncelleme bilgisi başka bir ürüne ait; reddedildi.");
-        if (manifest.Channel != channel)
+        // Every launcher channel but "test" reads the shared path, whose manifest is the stable one.
+        if (manifest.Channel != (kind == "launcher" && channel != "test" ? "stable" : channel))
             throw new UpdateException("Güncelleme bilgisi başka bir kanala ait (" + manifest.Channel + "); reddedildi.");
         var expected = kind == "launcher" ? LauncherPlatformName : GamePlatform;
         // Both sides are normalized, so platform spellings that normalize to the same value are
