@@ -393,7 +393,8 @@ namespace Arena.Social
         public void SetActivity(string activity)
         {
             // An unchanged activity sends nothing. While disconnected the value is only cached,
-            // and OnConnected sends it on the next connect.
+            // and OnConnected sends it on the next connect. Null clears it, as an empty one does.
+            activity = activity ?? string.Empty;
             if (_activity == activity) return;
             _activity = activity;
             if (_connection.State == SocialLinkState.Connected) Call("SetActivity", null, activity);

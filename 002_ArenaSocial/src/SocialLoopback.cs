@@ -133,7 +133,6 @@ namespace Arena.Social
             // Thrown from the call itself rather than as a faulted task.
             if (Refuse) throw new WebSocketException("sahte hub: bağlantı reddedildi");
             var socket = new PipeSocket(this);
-            lock (_gate) _sockets.Add(socket);
             return Task.FromResult<WebSocket>(socket);
         }
 
@@ -145,14 +144,18 @@ namespace Arena.Social
         void OnRecord(PipeSocket socket, string record)
         {
             // Only the handshake frame carries "protocol". "{}" is the handshake success reply,
-            // and the latest snapshot, if any, follows it immediately.
+            // and the latest snapshot, if any, follows it immediately. The socket joins the pushes
+            // only then, under the lock Push holds, so no push comes before the reply or the
+            // snapshot it would replace.
             var frame = SocialJson.AsObject(SocialJson.Parse(record));
             if (frame != null && frame.ContainsKey("protocol"))
             {
-                socket.Deliver("{}" + RecordSeparator);
-                string snapshot;
-                lock (_gate) snapshot = _snapshot;
-                if (snapshot != null) socket.Deliver(snapshot + RecordSeparator);
+                lock (_gate)
+                {
+                    socket.Deliver("{}" + RecordSeparator);
+                    if (_snapshot != null) socket.Deliver(_snapshot + RecordSeparator);
+                    _sockets.Add(socket);
+                }
                 return;
             }
             // Only invocations are recorded and answered. Pings and other frame types are dropped

@@ -241,6 +241,14 @@ public sealed class SocialClientTests
         Assert.Equal(SocialNames.Lobby, hub.LastArgument("SetActivity"));
         Assert.Equal(1, hub.Connections);
         Assert.True(client.Online);
+
+        // A cleared activity is not sent again on the next connect.
+        client.SetActivity(null!);
+        PumpUntil(client, () => hub.CallCount("SetActivity") == 3);
+        hub.Drop();
+        PumpUntil(client, () => connected == 2 && client.Online);
+        Assert.Equal(3, hub.CallCount("SetActivity"));
+        Assert.Equal("", hub.LastArgument("SetActivity"));
     }
 
     [Fact]
