@@ -31,6 +31,8 @@ public sealed class KilimStrip : Control
         // For example, a height of 28 gives scale 2. A period is then 28 × 2 = 56 px, and the
         // second motif starts 28 px into each period.
         double scale = Bounds.Height / 14;
+        // With no height the period is zero and the loop would never end; there is nothing to draw.
+        if (scale <= 0) return;
         for (double x = 0; x < tile; x += 28 * scale)
             foreach (double cy in new double[] { 0, 14 })
             {

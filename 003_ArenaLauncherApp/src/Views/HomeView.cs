@@ -121,7 +121,8 @@ public partial class HomeView : UserControl
         // Column 0 with span 3 covers all of "*,18,*". Column 2 with span 1 leaves room for
         // LeagueCard.
         InfoCard.SetValue(Grid.ColumnSpanProperty, rank is not null ? 1 : 3);
-        if (rank is null) return;
+        // The 2v2 row goes with the card, so no stale line is read back while the card is hidden.
+        if (rank is null) { League2Row.IsVisible = false; return; }
         int levelBadge = rank.Placed ? rank.Badge : 14;    // henüz yoksa "Çırak"
         LeagueBadge.Source = Badges.Image(levelBadge);
         // Tag keeps the badge number so LeagueBadgeShown can read it back.
