@@ -41,10 +41,10 @@ public sealed class KeychainSecretStore : ISecretStore
 
     public byte[] Protect(byte[] plain)
     {
-        byte[] pin = _keychain.Find(Service, _account) ?? [];
+        byte[] stored = _keychain.Find(Service, _account) ?? [];
         // Anything other than a 32-byte stored key is replaced by a new one. Blobs written with
         // the earlier key can no longer be decrypted.
-        byte[] key = pin.Length == 32 ? pin : NewKey();
+        byte[] key = stored.Length == 32 ? stored : NewKey();
         // A fresh random nonce is used on every call, because GCM must never reuse a nonce with
         // the same key.
         byte[] nonce = RandomNumberGenerator.GetBytes(NonceBytes);
@@ -69,8 +69,8 @@ public sealed class KeychainSecretStore : ISecretStore
         if (cipher.Length < 1 + NonceBytes + TagBytes || cipher[0] != Version)
             return null;
         // Kayıtta anahtar yoksa yenisi üretilmez; hiçbir şey çözülemez.
-        byte[]? pin = _keychain.Find(Service, _account);
-        if (pin is null || pin.Length != 32)
+        byte[]? stored = _keychain.Find(Service, _account);
+        if (stored is null || stored.Length != 32)
             return null;
 
         // The plaintext length equals the ciphertext length in GCM, so this is the blob length
@@ -79,7 +79,7 @@ public sealed class KeychainSecretStore : ISecretStore
         var plain = new byte[length];
         try
         {
-            using var gcm = new AesGcm(pin, TagBytes);
+            using var gcm = new AesGcm(stored, TagBytes);
             gcm.Decrypt(
                 cipher.AsSpan(1, NonceBytes),
                 cipher.AsSpan(1 + NonceBytes + TagBytes),

@@ -15,12 +15,12 @@ namespace Arena.Launcher;
 //   --cli logout
 //   --cli delete-account           : hesabı siler; şifre gerekir
 //   --cli update                   : indir, doğrula, değiştir
-//   --cli verify                   : dosya başvuru defteriyle karşılaştır
+//   --cli verify                   : manifestle karşılaştır
 //   --cli rollback                 : önceki kuruluma geri al
 //   --cli play [--no-wait]         : oyunu aç; --no-wait yoksa bitmesini bekle
 //   --cli rank                     : yerleşme ilerlemesi ve güncel sezon
 //   --cli leaderboard              : ilk yüz; kendi sırası ayrıca
-//   --cli self-update              : başlatıcının kendi sürümü güncelleme belgesinden
+//   --cli self-update              : başlatıcının kendi sürümü güncelleme manifestinden
 //   --cli launch-code-probe [--expiry] : başlatma kodu takasını sınar
 //   --cli version                  : sürüm, kanal ve kök dizin
 //
@@ -228,15 +228,15 @@ public sealed class LauncherCli
         var watch = System.Diagnostics.Stopwatch.StartNew();
         // Both start empty or zero, so the first report with a non-empty phase always prints.
         var phase = string.Empty;
-        var lastPrinted = 0L;
+        var lastBucket = 0L;
         var progress = new InlineProgress(report =>
         {
             // Onda bir'de bir ve aşama değişince satır düşer.
             var bucket = report.BytesTotal > 0 ? report.BytesDone * 10 / report.BytesTotal : 0;
-            if (report.Phase != phase || bucket != lastPrinted)
+            if (report.Phase != phase || bucket != lastBucket)
             {
                 phase = report.Phase;
-                lastPrinted = bucket;
+                lastBucket = bucket;
                 Line("ilerleme", report.Phase + " %" + (report.Fraction * 100).ToString("0", CultureInfo.InvariantCulture)
                     + " " + LauncherErrors.Size((long)report.BytesPerSecond) + "/sn kalan " + LauncherErrors.Remaining(report.Remaining));
             }
@@ -351,27 +351,27 @@ public sealed class LauncherCli
         // İlk takas aynı hesaba ayrı bir oyun oturumu açmalıdır.
         var code = await _core.Account.GetLaunchCodeAsync(cancel);
         Line("kod_omru_sn", code.ExpiresIn);
-        var (status1, codeValue, refresh1, accountId) = await PostCode(code.Code);
+        var (firstStatus, firstCode, firstRefresh, accountId) = await PostCode(code.Code);
         var sameAccount = accountId == _core.Account.AccountId;
         // The game session must get its own refresh token. A missing token, or one equal to the
         // launcher's remembered token, fails the check.
-        var distinct = !string.IsNullOrEmpty(refresh1) && _core.Account.Remembered?.RefreshToken != refresh1;
-        Line("ilk_takas", status1 + (status1 == 200
+        var distinct = !string.IsNullOrEmpty(firstRefresh) && _core.Account.Remembered?.RefreshToken != firstRefresh;
+        Line("ilk_takas", firstStatus + (firstStatus == 200
             ? $" (oturum açıldı; aynı hesap: {(sameAccount ? "evet" : "hayır")}, ayrı belirteç: {(distinct ? "evet" : "hayır")})"
-            : " " + codeValue));
-        ok &= status1 == 200 && sameAccount && distinct;
+            : " " + firstCode));
+        ok &= firstStatus == 200 && sameAccount && distinct;
 
         // The same code is posted again. A one-time code must now be refused with 401 and
         // launch_code_invalid.
-        var (status2, codeValue2, _, _) = await PostCode(code.Code);
-        Line("ikinci_takas", status2 + " " + codeValue2);
-        ok &= status2 == 401 && codeValue2 == "launch_code_invalid";
+        var (repeatStatus, repeatCode, _, _) = await PostCode(code.Code);
+        Line("ikinci_takas", repeatStatus + " " + repeatCode);
+        ok &= repeatStatus == 401 && repeatCode == "launch_code_invalid";
 
         // Uydurma kod reddedilmelidir.
-        var (status3, codeValue3, _, _) = await PostCode(Convert.ToBase64String(
+        var (madeUpStatus, madeUpCode, _, _) = await PostCode(Convert.ToBase64String(
             Encoding.UTF8.GetBytes("uydurma-kod-" + Guid.NewGuid().ToString("N"))));
-        Line("uydurma_kod", status3 + " " + codeValue3);
-        ok &= status3 == 401 && codeValue3 == "launch_code_invalid";
+        Line("uydurma_kod", madeUpStatus + " " + madeUpCode);
+        ok &= madeUpStatus == 401 && madeUpCode == "launch_code_invalid";
 
         if (expiry)
         {
@@ -379,13 +379,13 @@ public sealed class LauncherCli
             // Waits two seconds past the stated lifetime, e.g. 62 s for a 60 s code, so the code
             // is surely expired before it is posted.
             await Task.Delay(TimeSpan.FromSeconds(old.ExpiresIn + 2), cancel);
-            var (status4, codeValue4, _, _) = await PostCode(old.Code);
-            Line("suresi_dolmus_kod", status4 + " " + codeValue4 + " (" + (old.ExpiresIn + 2) + " sn sonra)");
-            ok &= status4 == 401 && codeValue4 == "launch_code_invalid";
+            var (expiredStatus, expiredCode, _, _) = await PostCode(old.Code);
+            Line("suresi_dolmus_kod", expiredStatus + " " + expiredCode + " (" + (old.ExpiresIn + 2) + " sn sonra)");
+            ok &= expiredStatus == 401 && expiredCode == "launch_code_invalid";
         }
 
         // İlk takasta açılan oyun oturumu komut bitmeden kapatılır.
-        var gameRefresh = refresh1 ?? string.Empty;
+        var gameRefresh = firstRefresh ?? string.Empty;
         // Logs out only if the first exchange returned a token. The logout status is printed but
         // does not affect the result.
         if (gameRefresh.Length > 0)

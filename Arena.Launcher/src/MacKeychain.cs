@@ -34,7 +34,7 @@ public sealed class MacKeychain : IKeychain
         if (!Available) return false;
         // Interactive mode reads the command from stdin, so the secret never shows in the process
         // list. Base64 has no spaces or quotes that the tool's parser would split on.
-        var command = "add-generic-password -U -s " + Word(service) + " -a " + Word(account)
+        var command = "add-generic-password -U -s " + Quote(service) + " -a " + Quote(account)
             + " -w " + Convert.ToBase64String(secret) + "\n";
         return Run(command, "-i").Code == 0 && Find(service, account) is { } stored && stored.SequenceEqual(secret);
     }
@@ -46,7 +46,7 @@ public sealed class MacKeychain : IKeychain
         return code == 0 || code == NotFound;
     }
 
-    private static string Word(string text) => "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+    private static string Quote(string text) => "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
     private static (int Code, string Output) Run(string? input, params string[] arguments)
     {

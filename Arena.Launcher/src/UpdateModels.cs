@@ -78,7 +78,7 @@ public sealed class UpdateProgress
         : FilesTotal > 0 ? (double)FilesDone / FilesTotal : 1.0;
 }
 
-/// <summary>What <see cref="ArenaLauncherUpdater.PlanAsync"/> found.</summary>
+/// <summary>What <see cref="GameInstaller.PlanAsync"/> found.</summary>
 public sealed class UpdatePlan
 {
     /// <summary>Files to fetch from the content store (missing or hash-mismatched).</summary>
@@ -95,7 +95,7 @@ public sealed class UpdatePlan
     public int DownloadCount => Download.Count;
 }
 
-/// <summary>What <see cref="ArenaLauncherUpdater.ApplyAsync"/> installed.</summary>
+/// <summary>What <see cref="GameInstaller.InstallAsync"/> installed.</summary>
 public sealed class UpdateResult
 {
     /// <summary>
