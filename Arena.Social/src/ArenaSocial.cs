@@ -372,7 +372,7 @@ namespace Arena.Social
         /// <summary>
         /// A null mode falls back to "3v3".
         /// </summary>
-        public void QueueJoinMode(string mode, Action<SocialReply> reply = null) { Call("QueueJoinMode", reply, mode ?? "3v3"); }
+        public void QueueJoinMode(string mode, Action<SocialReply> reply = null) { Call("QueueJoinMode", reply, mode ?? SocialModes.Trio); }
         public void QueuePrepick(string heroId, Action<SocialReply> reply = null) { Call("QueuePrepick", reply, heroId ?? string.Empty); }
         public void ReportPlayer(string nickname, string reason, Action<SocialReply> reply = null)
         {

@@ -335,8 +335,7 @@ namespace Arena.Social
 
         static Task Send(Link link, string text)
         {
-            byte[] bytes = Encoding.UTF8.GetBytes(text);
-            return link.Socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, link.Cancel.Token);
+            return link.Socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(text)), WebSocketMessageType.Text, true, link.Cancel.Token);
         }
 
         static async Task<WebSocket> ConnectWebSocketAsync(Uri address, string accessToken, CancellationToken cancel)

@@ -132,8 +132,7 @@ namespace Arena.Social
         {
             // Thrown from the call itself rather than as a faulted task.
             if (Refuse) throw new WebSocketException("sahte hub: bağlantı reddedildi");
-            var socket = new PipeSocket(this);
-            return Task.FromResult<WebSocket>(socket);
+            return Task.FromResult<WebSocket>(new PipeSocket(this));
         }
 
         void Remove(PipeSocket socket)
@@ -204,29 +203,29 @@ namespace Arena.Social
         {
             var text = new StringBuilder(512);
             text.Append("{\"self\":");
-            Person(text, snapshot.Self, null);
+            WritePerson(text, snapshot.Self, null);
             text.Append(",\"status\":");
             SocialJson.WriteString(text, StatusName(snapshot.Status));
             text.Append(",\"friends\":");
-            List(text, snapshot.Friends, friend =>
+            WriteList(text, snapshot.Friends, friend =>
             {
-                Person(text, friend, friend.Status);
+                WritePerson(text, friend, friend.Status);
             });
             text.Append(",\"incoming\":");
-            List(text, snapshot.Incoming, request => Request(text, request));
+            WriteList(text, snapshot.Incoming, request => WriteRequest(text, request));
             text.Append(",\"outgoing\":");
-            List(text, snapshot.Outgoing, request => Request(text, request));
+            WriteList(text, snapshot.Outgoing, request => WriteRequest(text, request));
             text.Append(",\"blocked\":");
-            List(text, snapshot.Blocked, person => Person(text, person, null));
+            WriteList(text, snapshot.Blocked, person => WritePerson(text, person, null));
             text.Append(",\"party\":");
             if (snapshot.Party == null) text.Append("null"); else
             {
                 text.Append("{\"leaderId\":");
                 SocialJson.WriteString(text, snapshot.Party.LeaderId);
                 text.Append(",\"members\":");
-                List(text, snapshot.Party.Members, member =>
+                WriteList(text, snapshot.Party.Members, member =>
                 {
-                    Person(text, member, member.Status);
+                    WritePerson(text, member, member.Status);
                     // Person always ends with '}'. Dropping it reopens the object, e.g.
                     // {"id":"a","nickname":"b","status":"online"} becomes
                     // {...,"status":"online","badge":3,"badge2v2":0,"accepted":true}.
@@ -236,7 +235,7 @@ namespace Arena.Social
                         .Append(",\"accepted\":").Append(Flag(member.Accepted)).Append('}');
                 });
                 text.Append(",\"pending\":");
-                List(text, snapshot.Party.Pending, person => Person(text, person, null));
+                WriteList(text, snapshot.Party.Pending, person => WritePerson(text, person, null));
                 text.Append(",\"lobby\":");
                 if (snapshot.Party.Lobby == null) text.Append("null"); else
                 {
@@ -247,12 +246,12 @@ namespace Arena.Social
                 text.Append(",\"capacity\":").Append(snapshot.Party.Capacity.ToString(CultureInfo.InvariantCulture)).Append('}');
             }
             text.Append(",\"invites\":");
-            List(text, snapshot.Invites, invite =>
+            WriteList(text, snapshot.Invites, invite =>
             {
                 text.Append("{\"inviteId\":");
                 SocialJson.WriteString(text, invite.InviteId);
                 text.Append(",\"from\":");
-                Person(text, invite.From, null);
+                WritePerson(text, invite.From, null);
                 text.Append(",\"expiresIn\":").Append(invite.ExpiresIn.ToString(CultureInfo.InvariantCulture));
                 text.Append(",\"partySize\":").Append(invite.PartySize.ToString(CultureInfo.InvariantCulture)).Append('}');
             });
@@ -275,17 +274,17 @@ namespace Arena.Social
             // Pre-pick: what this client chose and the party's table.
             text.Append(",\"prepick\":");
             SocialJson.WriteString(text, queue.Prepick);
-            var prepickRow = new List<object>();
+            var prepicks = new List<object>();
             foreach (SocialPrepick row in queue.PartyPrepicks)
-                prepickRow.Add(new Dictionary<string, object> { ["id"] = row.Id, ["hero"] = row.Hero });
-            text.Append(",\"partyPrepicks\":").Append(SocialJson.Write(prepickRow));
+                prepicks.Add(new Dictionary<string, object> { ["id"] = row.Id, ["hero"] = row.Hero });
+            text.Append(",\"partyPrepicks\":").Append(SocialJson.Write(prepicks));
             text.Append('}');
             text.Append(",\"rank\":");
             WriteRank(text, snapshot.Rank);
             text.Append(",\"rank2v2\":");
             SocialRank duo = snapshot.Rank2v2;
             // The 2v2 rank is always tagged "2v2", whatever mode it carried.
-            duo.Mode = "2v2";
+            duo.Mode = SocialModes.Duo;
             WriteRank(text, duo);
             // Chat state: per-friend unread, the filter, the mute list and the ban end.
             SocialChatState chat = snapshot.Chat;
@@ -403,7 +402,7 @@ namespace Arena.Social
         /// Writes a JSON array with commas only between items, and "[]" for an empty sequence.
         /// write must append exactly one JSON value per item.
         /// </summary>
-        static void List<T>(StringBuilder text, IEnumerable<T> items, Action<T> write)
+        static void WriteList<T>(StringBuilder text, IEnumerable<T> items, Action<T> write)
         {
             text.Append('[');
             bool first = true;
@@ -420,7 +419,7 @@ namespace Arena.Social
         /// With a null status the "status" field is left out, as for self, blocked, pending and
         /// invite senders.
         /// </summary>
-        static void Person(StringBuilder text, SocialPerson person, SocialStatus? status)
+        static void WritePerson(StringBuilder text, SocialPerson person, SocialStatus? status)
         {
             text.Append("{\"id\":");
             SocialJson.WriteString(text, person.Id);
@@ -434,7 +433,7 @@ namespace Arena.Social
             text.Append('}');
         }
 
-        static void Request(StringBuilder text, SocialRequest request)
+        static void WriteRequest(StringBuilder text, SocialRequest request)
         {
             text.Append("{\"id\":");
             SocialJson.WriteString(text, request.Id);
