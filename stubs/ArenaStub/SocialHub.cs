@@ -61,7 +61,7 @@ public sealed partial class StubState
     public static Reply Fail(string code, string message) => new(false, code, message);
     public static Reply NoMatch() => Fail("no_match", "Bulunmuş bir maç yok.");
 
-    Account? Other(string? id) => id is null ? null : Accounts.GetValueOrDefault(id);
+    Account? AccountOf(string? id) => id is null ? null : Accounts.GetValueOrDefault(id);
     static SocialPerson Person(Account a) => new() { Id = a.Id, Nickname = a.Nickname };
     static string Key(string a, string b) => string.CompareOrdinal(a, b) < 0 ? a + "|" + b : b + "|" + a;
     IEnumerable<Invite> PendingOf(Party party) => _invites.Where(i => i.Party == party);
@@ -93,15 +93,15 @@ public sealed partial class StubState
             GameConnected = _links.Values.Any(l => l.AccountId == a.Id && l.Game),
             Rank = a.Trio.ToRank(), Rank2v2 = a.Duo.ToRank(), Queue = _queues.GetValueOrDefault(a.Id) ?? new(),
         };
-        snapshot.Friends.AddRange(a.Friends.Select(Other).OfType<Account>().OrderBy(f => f.Nickname, StringComparer.Ordinal).Select(Friend));
+        snapshot.Friends.AddRange(a.Friends.Select(AccountOf).OfType<Account>().OrderBy(f => f.Nickname, StringComparer.Ordinal).Select(Friend));
         snapshot.Incoming.AddRange(Accounts.Values.Where(o => o.Outgoing.ContainsKey(a.Id)).Select(o => Request(o, o.Outgoing[a.Id])));
         snapshot.Outgoing.AddRange(a.Outgoing.Where(e => Accounts.ContainsKey(e.Key)).Select(e => Request(Accounts[e.Key], e.Value)));
-        snapshot.Blocked.AddRange(a.Blocked.Select(Other).OfType<Account>().Select(Person));
+        snapshot.Blocked.AddRange(a.Blocked.Select(AccountOf).OfType<Account>().Select(Person));
         if (a.Party is { } party)
         {
             snapshot.Party = new SocialParty { LeaderId = party.LeaderId, Lobby = party.Lobby, Capacity = PartyCapacity };
-            snapshot.Party.Members.AddRange(party.Members.Select(Other).OfType<Account>().Select(Friend));
-            snapshot.Party.Pending.AddRange(PendingOf(party).Select(i => Other(i.ToId)).OfType<Account>().Select(Person));
+            snapshot.Party.Members.AddRange(party.Members.Select(AccountOf).OfType<Account>().Select(Friend));
+            snapshot.Party.Pending.AddRange(PendingOf(party).Select(i => AccountOf(i.ToId)).OfType<Account>().Select(Person));
         }
         foreach (var invite in _invites.Where(i => i.ToId == a.Id && Accounts.ContainsKey(i.FromId)))
             snapshot.Invites.Add(new SocialInvite
@@ -120,7 +120,7 @@ public sealed partial class StubState
     {
         var set = new HashSet<string>(ids, StringComparer.Ordinal);
         foreach (var id in ids)
-            if (Other(id)?.Party is { } party)
+            if (AccountOf(id)?.Party is { } party)
             {
                 set.UnionWith(party.Members);
                 set.UnionWith(PendingOf(party).Select(i => i.ToId));
@@ -157,7 +157,7 @@ public sealed partial class StubState
         if (!_links.TryGetValue(connectionId, out var link)) return;
         var before = StatusOf(link.AccountId);
         _links.Remove(connectionId);
-        if (Other(link.AccountId) is not { } account) return;
+        if (AccountOf(link.AccountId) is not { } account) return;
         // Nobody searches offline: the last connection going takes the account out of the queue.
         if (StatusOf(account.Id) == SocialStatus.Offline && _queues.GetValueOrDefault(account.Id) is { } queue) queue.State = "idle";
         if (StatusOf(account.Id) != before) await PresenceAsync(account);
@@ -252,7 +252,7 @@ public sealed partial class StubState
 
     public async Task<Reply> AcceptFriendAsync(Account me, string id)
     {
-        if (Other(id) is not { } other || !other.Outgoing.ContainsKey(me.Id))
+        if (AccountOf(id) is not { } other || !other.Outgoing.ContainsKey(me.Id))
             return Fail("no_request", "Bu oyuncudan bekleyen istek yok.");
         if (Full(me, other)) return Fail("friends_full", "Arkadaş listesi dolu.");
         MakeFriends(me, other);
@@ -262,7 +262,7 @@ public sealed partial class StubState
 
     public async Task<Reply> DeclineFriendAsync(Account me, string id)
     {
-        if (Other(id) is not { } other || !other.Outgoing.Remove(me.Id)) return Fail("no_request", "Bu oyuncudan bekleyen istek yok.");
+        if (AccountOf(id) is not { } other || !other.Outgoing.Remove(me.Id)) return Fail("no_request", "Bu oyuncudan bekleyen istek yok.");
         await PushAsync([me.Id, other.Id]);
         return Ok();
     }
@@ -276,7 +276,7 @@ public sealed partial class StubState
 
     public async Task<Reply> RemoveFriendAsync(Account me, string id)
     {
-        if (Other(id) is not { } other || !me.Friends.Contains(id)) return Fail("not_friend", "Bu oyuncu arkadaş listende değil.");
+        if (AccountOf(id) is not { } other || !me.Friends.Contains(id)) return Fail("not_friend", "Bu oyuncu arkadaş listende değil.");
         Unfriend(me, other);
         await PushAsync([me.Id, other.Id]);
         return Ok();
@@ -298,7 +298,7 @@ public sealed partial class StubState
         return Ok(other.Nickname + " engellendi.");
     }
 
-    public Task<Reply> BlockAsync(Account me, string id) => BlockAsync(me, Other(id));
+    public Task<Reply> BlockAsync(Account me, string id) => BlockAsync(me, AccountOf(id));
 
     public Task<Reply> BlockNicknameAsync(Account me, string nickname) => BlockAsync(me, ByNickname(nickname ?? string.Empty));
 
@@ -329,23 +329,23 @@ public sealed partial class StubState
     void Tidy(Party party)
     {
         if (party.Members.Count > 1 || (party.Members.Count == 1 && PendingOf(party).Any())) return;
-        foreach (var id in party.Members) if (Other(id) is { } member) member.Party = null;
+        foreach (var id in party.Members) if (AccountOf(id) is { } member) member.Party = null;
         party.Members.Clear();
         _invites.RemoveAll(i => i.Party == party);
     }
 
-    Reply? Leading(Account me)
+    Reply? LeaderProblem(Account me)
         => me.Party is null ? Fail("no_party", "Partide değilsin.")
             : me.Party.LeaderId != me.Id ? Fail("not_leader", "Bunu yalnız parti lideri yapabilir.") : null;
 
     public async Task<Reply> PartyInviteAsync(Account me, string id)
     {
-        if (Other(id) is not { } other || !me.Friends.Contains(id)) return Fail("not_friend", "Yalnız arkadaşlarını davet edebilirsin.");
+        if (AccountOf(id) is not { } other || !me.Friends.Contains(id)) return Fail("not_friend", "Yalnız arkadaşlarını davet edebilirsin.");
         if (StatusOf(id) == SocialStatus.Offline) return Fail("offline", other.Nickname + " çevrimdışı.");
         var party = me.Party;
         if (party is not null)
         {
-            if (Leading(me) is { } problem) return problem;
+            if (LeaderProblem(me) is { } problem) return problem;
             if (party.Members.Contains(id)) return Fail("already_member", other.Nickname + " zaten partide.");
             if (PendingOf(party).Any(i => i.ToId == id)) return Fail("already_invited", other.Nickname + " zaten davet edildi.");
             if (party.Members.Count + PendingOf(party).Count() >= PartyCapacity) return Fail("party_full", "Parti dolu.");
@@ -413,8 +413,8 @@ public sealed partial class StubState
 
     public async Task<Reply> PartyKickAsync(Account me, string id)
     {
-        if (Leading(me) is { } problem) return problem;
-        if (id == me.Id || !me.Party!.Members.Contains(id) || Other(id) is not { } other)
+        if (LeaderProblem(me) is { } problem) return problem;
+        if (id == me.Id || !me.Party!.Members.Contains(id) || AccountOf(id) is not { } other)
             return Fail("not_member", "Bu oyuncu partide değil.");
         var concerned = Around(me.Id);
         Leave(other);
@@ -424,7 +424,7 @@ public sealed partial class StubState
 
     public async Task<Reply> PartyPromoteAsync(Account me, string id)
     {
-        if (Leading(me) is { } problem) return problem;
+        if (LeaderProblem(me) is { } problem) return problem;
         if (!me.Party!.Members.Contains(id)) return Fail("not_member", "Bu oyuncu partide değil.");
         me.Party.LeaderId = id;
         await PushAsync(Around(me.Id));
@@ -433,7 +433,7 @@ public sealed partial class StubState
 
     public async Task<Reply> PartyLobbyAsync(Account me, string code, int teamSize)
     {
-        if (Leading(me) is { } problem) return problem;
+        if (LeaderProblem(me) is { } problem) return problem;
         if (string.IsNullOrWhiteSpace(code) || teamSize is < 1 or > 3) return Fail("invalid", "Lobi bilgisi geçersiz.");
         me.Party!.Lobby = new SocialPartyLobby { Code = code.Trim(), TeamSize = teamSize };
         await PushAsync(Around(me.Id));
@@ -442,7 +442,7 @@ public sealed partial class StubState
 
     public async Task<Reply> PartyLobbyClosedAsync(Account me)
     {
-        if (Leading(me) is { } problem) return problem;
+        if (LeaderProblem(me) is { } problem) return problem;
         me.Party!.Lobby = null;
         await PushAsync(Around(me.Id));
         return Ok();
@@ -464,7 +464,7 @@ public sealed partial class StubState
         var message = new SocialChatMessage { Channel = channel, From = Person(me), Text = text, At = SocialHub.Iso(Now) };
         if (channel == SocialChannels.Dm)
         {
-            if (Other(target) is not { } other || !me.Friends.Contains(other.Id))
+            if (AccountOf(target) is not { } other || !me.Friends.Contains(other.Id))
                 return Fail("not_friend", "Yalnız arkadaşlarınla yazışabilirsin.");
             message.Id = "d_" + (++_serial).ToString(CultureInfo.InvariantCulture);
             message.To = other.Id;
@@ -488,7 +488,7 @@ public sealed partial class StubState
             message.Id = "p_" + (++_serial).ToString(CultureInfo.InvariantCulture);
             me.Sent.Enqueue(Now);
             var data = SocialLoopback.ToData(message);
-            var readers = party.Members.Where(id => id == me.Id || Other(id)?.Muted.Contains(me.Id) == false).ToList();
+            var readers = party.Members.Where(id => id == me.Id || AccountOf(id)?.Muted.Contains(me.Id) == false).ToList();
             await hub.Clients.Groups(readers).SendAsync("chat", data);
             return Ok(data: data);
         }
@@ -513,7 +513,7 @@ public sealed partial class StubState
 
     public async Task<Reply> ChatMuteAsync(Account me, string id, bool muted)
     {
-        if (Other(id) is null) return Fail("not_found", "Bu oyuncu yok.");
+        if (AccountOf(id) is null) return Fail("not_found", "Bu oyuncu yok.");
         if (muted && !me.Muted.Contains(id)) me.Muted.Add(id);
         if (!muted) me.Muted.Remove(id);
         await PushAsync([me.Id]);
@@ -626,7 +626,7 @@ public sealed class SocialHub(StubState state) : Hub
         using (await state.LockAsync()) await state.DisconnectAsync(Context.ConnectionId);
     }
 
-    async Task<Reply> Do(Func<Account, Task<Reply>> action)
+    async Task<Reply> AsSignedIn(Func<Account, Task<Reply>> action)
     {
         using (await state.LockAsync())
             return Context.Items.TryGetValue("account", out var id) && state.Accounts.TryGetValue((string)id!, out var me)
@@ -634,39 +634,39 @@ public sealed class SocialHub(StubState state) : Hub
                 : StubState.Fail("signed_out", "Oturum kapalı.");
     }
 
-    public Task<Reply> AddFriend(string nickname) => Do(me => state.AddFriendAsync(me, nickname));
-    public Task<Reply> AcceptFriend(string id) => Do(me => state.AcceptFriendAsync(me, id));
-    public Task<Reply> DeclineFriend(string id) => Do(me => state.DeclineFriendAsync(me, id));
-    public Task<Reply> CancelRequest(string id) => Do(me => state.CancelRequestAsync(me, id));
-    public Task<Reply> RemoveFriend(string id) => Do(me => state.RemoveFriendAsync(me, id));
-    public Task<Reply> Block(string id) => Do(me => state.BlockAsync(me, id));
-    public Task<Reply> BlockNickname(string nickname) => Do(me => state.BlockNicknameAsync(me, nickname));
-    public Task<Reply> Unblock(string id) => Do(me => state.UnblockAsync(me, id));
-    public Task<Reply> PartyInvite(string id) => Do(me => state.PartyInviteAsync(me, id));
-    public Task<Reply> PartyAccept(string inviteId) => Do(me => state.PartyAcceptAsync(me, inviteId));
-    public Task<Reply> PartyDecline(string inviteId) => Do(me => state.PartyDeclineAsync(me, inviteId));
-    public Task<Reply> PartyLeave() => Do(state.PartyLeaveAsync);
-    public Task<Reply> PartyKick(string id) => Do(me => state.PartyKickAsync(me, id));
-    public Task<Reply> PartyPromote(string id) => Do(me => state.PartyPromoteAsync(me, id));
-    public Task<Reply> PartyLobby(string code, int teamSize) => Do(me => state.PartyLobbyAsync(me, code, teamSize));
-    public Task<Reply> PartyLobbyClosed() => Do(state.PartyLobbyClosedAsync);
-    public Task<Reply> SetActivity(string activity) => Do(me => state.SetActivityAsync(me, Context.ConnectionId, activity));
-    public Task<Reply> ChatSend(string channel, string target, string text) => Do(me => state.ChatSendAsync(me, channel, target, text));
-    public Task<Reply> ChatHistory(string friendId, string before) => Do(me => Task.FromResult(state.ChatHistory(me, friendId, before ?? string.Empty)));
-    public Task<Reply> ChatRead(string friendId) => Do(me => state.ChatReadAsync(me, friendId));
-    public Task<Reply> ChatMute(string id, bool muted) => Do(me => state.ChatMuteAsync(me, id, muted));
-    public Task<Reply> ChatFilter(bool enabled) => Do(me => state.ChatFilterAsync(me, enabled));
+    public Task<Reply> AddFriend(string nickname) => AsSignedIn(me => state.AddFriendAsync(me, nickname));
+    public Task<Reply> AcceptFriend(string id) => AsSignedIn(me => state.AcceptFriendAsync(me, id));
+    public Task<Reply> DeclineFriend(string id) => AsSignedIn(me => state.DeclineFriendAsync(me, id));
+    public Task<Reply> CancelRequest(string id) => AsSignedIn(me => state.CancelRequestAsync(me, id));
+    public Task<Reply> RemoveFriend(string id) => AsSignedIn(me => state.RemoveFriendAsync(me, id));
+    public Task<Reply> Block(string id) => AsSignedIn(me => state.BlockAsync(me, id));
+    public Task<Reply> BlockNickname(string nickname) => AsSignedIn(me => state.BlockNicknameAsync(me, nickname));
+    public Task<Reply> Unblock(string id) => AsSignedIn(me => state.UnblockAsync(me, id));
+    public Task<Reply> PartyInvite(string id) => AsSignedIn(me => state.PartyInviteAsync(me, id));
+    public Task<Reply> PartyAccept(string inviteId) => AsSignedIn(me => state.PartyAcceptAsync(me, inviteId));
+    public Task<Reply> PartyDecline(string inviteId) => AsSignedIn(me => state.PartyDeclineAsync(me, inviteId));
+    public Task<Reply> PartyLeave() => AsSignedIn(state.PartyLeaveAsync);
+    public Task<Reply> PartyKick(string id) => AsSignedIn(me => state.PartyKickAsync(me, id));
+    public Task<Reply> PartyPromote(string id) => AsSignedIn(me => state.PartyPromoteAsync(me, id));
+    public Task<Reply> PartyLobby(string code, int teamSize) => AsSignedIn(me => state.PartyLobbyAsync(me, code, teamSize));
+    public Task<Reply> PartyLobbyClosed() => AsSignedIn(state.PartyLobbyClosedAsync);
+    public Task<Reply> SetActivity(string activity) => AsSignedIn(me => state.SetActivityAsync(me, Context.ConnectionId, activity));
+    public Task<Reply> ChatSend(string channel, string target, string text) => AsSignedIn(me => state.ChatSendAsync(me, channel, target, text));
+    public Task<Reply> ChatHistory(string friendId, string before) => AsSignedIn(me => Task.FromResult(state.ChatHistory(me, friendId, before ?? string.Empty)));
+    public Task<Reply> ChatRead(string friendId) => AsSignedIn(me => state.ChatReadAsync(me, friendId));
+    public Task<Reply> ChatMute(string id, bool muted) => AsSignedIn(me => state.ChatMuteAsync(me, id, muted));
+    public Task<Reply> ChatFilter(bool enabled) => AsSignedIn(me => state.ChatFilterAsync(me, enabled));
 
     // The game's calls: the queue never finds a match, so accept, decline and match-left are refused.
-    public Task<Reply> QueueJoin() => Do(me => state.QueueJoinAsync(me, null));
-    public Task<Reply> QueueJoinMode(string mode) => Do(me => state.QueueJoinAsync(me, mode));
-    public Task<Reply> QueueLeave() => Do(state.QueueLeaveAsync);
-    public Task<Reply> QueuePrepick(string heroId) => Do(me => state.QueuePrepickAsync(me, heroId));
+    public Task<Reply> QueueJoin() => AsSignedIn(me => state.QueueJoinAsync(me, null));
+    public Task<Reply> QueueJoinMode(string mode) => AsSignedIn(me => state.QueueJoinAsync(me, mode));
+    public Task<Reply> QueueLeave() => AsSignedIn(state.QueueLeaveAsync);
+    public Task<Reply> QueuePrepick(string heroId) => AsSignedIn(me => state.QueuePrepickAsync(me, heroId));
     public Reply QueueAccept() => StubState.NoMatch();
     public Reply QueueDecline() => StubState.NoMatch();
     public Reply QueueMatchLeft() => StubState.NoMatch();
-    public Task<Reply> ReportPlayer(string nickname, string reason) => Do(me => Task.FromResult(state.AddReport(me, "player", nickname, reason)));
-    public Task<Reply> ChatReport(string messageId, string reason) => Do(me => Task.FromResult(state.AddReport(me, "chat", messageId, reason)));
-    public Task<Reply> GetGameSettings() => Do(me => Task.FromResult(state.GameSettings(me)));
-    public Task<Reply> SetGameSettings(string json, int baseRevision) => Do(me => state.SetGameSettingsAsync(me, json, baseRevision));
+    public Task<Reply> ReportPlayer(string nickname, string reason) => AsSignedIn(me => Task.FromResult(state.AddReport(me, "player", nickname, reason)));
+    public Task<Reply> ChatReport(string messageId, string reason) => AsSignedIn(me => Task.FromResult(state.AddReport(me, "chat", messageId, reason)));
+    public Task<Reply> GetGameSettings() => AsSignedIn(me => Task.FromResult(state.GameSettings(me)));
+    public Task<Reply> SetGameSettings(string json, int baseRevision) => AsSignedIn(me => state.SetGameSettingsAsync(me, json, baseRevision));
 }
