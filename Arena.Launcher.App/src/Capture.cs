@@ -214,7 +214,6 @@ public static class Capture
                     // İndirme sürerken Ana Sayfa/Ayarlar seçilemez.
                     shell.SetNavigationEnabled(false);
                     shell.Show(home);
-                    UpdateResult? fetched = null;
                     UpdateProgress? latest = null;
                     // Reports come from the download thread; Volatile keeps the loop below reading
                     // the newest one.
@@ -239,7 +238,7 @@ public static class Capture
                         System.Threading.Thread.Sleep(20);
                     }
                     // Rethrows a failed download into the outer catch.
-                    fetched = fetch.GetAwaiter().GetResult();
+                    var fetched = fetch.GetAwaiter().GetResult();
                     System.Console.WriteLine("indirilen_bayt=" + fetched.DownloadedBytes);
                     // With --only indirme no other frame is written, so this case ends with exit
                     // code 1.
@@ -275,8 +274,8 @@ public static class Capture
                 return 1;
             }
 
-            foreach (var saved in written)
-                System.Console.WriteLine("kare=" + saved);
+            foreach (var frame in written)
+                System.Console.WriteLine("kare=" + frame);
             // Exit code 1 when nothing was written, e.g. --only with an unknown id.
             return written.Count > 0 ? 0 : 1;
         }
@@ -296,7 +295,7 @@ public static class Capture
     {
         var version = LauncherCore.CurrentVersion();
         // A fixed LF keeps the sample notes the same on every platform.
-        const char NewLine = (char)0x0A;
+        const char NewLine = '\n';
         var notes = string.Join(NewLine,
             $"## {version} — Örnek yama notu",
             string.Empty,

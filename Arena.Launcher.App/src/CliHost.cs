@@ -61,9 +61,9 @@ public static class CliHost
         // 0.
         if (command == "install")
         {
-            var note = shell.Install(source, LauncherCore.CurrentVersion(),
+            var installed = shell.Install(source, LauncherCore.CurrentVersion(),
                 desktopShortcut: !args.Contains("--no-desktop"), startMenuShortcut: !args.Contains("--no-startmenu"));
-            output.WriteLine("kuruldu=" + note);
+            output.WriteLine("kuruldu=" + installed);
             WriteShell(paths, shell, output);
             return 0;
         }

@@ -127,7 +127,7 @@ public sealed class Controller : IDisposable
                 var known = Dm(friendId);
                 // Önden gelen mesajlarla (socket) çakışmasın diye id'ye göre.
                 foreach (var message in page.Messages)
-                    if (known.All(known => known.Id != message.Id)) known.Add(message);
+                    if (known.All(existing => existing.Id != message.Id)) known.Add(message);
                 // Sıra id'deki sayıya göre: metin olarak "d_12", "d_3"ten önce gelirdi.
                 known.Sort((a, b) => Order(a).CompareTo(Order(b)));
                 RenderChat();
@@ -191,7 +191,7 @@ public sealed class Controller : IDisposable
         // The previous conversation's error note is cleared before a new send.
         _shell.Chat.SetNote(string.Empty, false);
         _social.ChatSend(
-            party ? "party" : "dm",
+            party ? SocialChannels.Party : SocialChannels.Dm,
             party ? string.Empty : target,
             text,
             reply =>
@@ -209,7 +209,7 @@ public sealed class Controller : IDisposable
     {
         // DMs are checked by id, because a message already merged from history can arrive again
         // over the socket.
-        if (message.Channel == "dm")
+        if (message.Channel == SocialChannels.Dm)
         {
             var peer = message.PeerOf(SelfId);
             // An empty peer means the line can't be tied to a conversation, so it is dropped
@@ -241,7 +241,7 @@ public sealed class Controller : IDisposable
                 });
             return;
         }
-        if (message.Channel == "party")
+        if (message.Channel == SocialChannels.Party)
         {
             _partyChat.Add(message);
             Trim(_partyChat);
@@ -1056,17 +1056,17 @@ public sealed class Controller : IDisposable
             _socialWired = true;
             _socialTimer.Tick += (_, _) => SocialTick();
             var social = _shell.Social;
-            social.AddRequested += nick => Do(done => _social!.AddFriend(nick, done), "İstek gönderildi.");
-            social.AcceptRequested += id => Do(done => _social!.AcceptFriend(id, done), "Arkadaş eklendi.");
-            social.DeclineRequested += id => Do(done => _social!.DeclineFriend(id, done), "İstek reddedildi.");
-            social.CancelRequested += id => Do(done => _social!.CancelRequest(id, done), "İstek geri alındı.");
-            social.RemoveRequested += id => Do(done => _social!.RemoveFriend(id, done), "Arkadaşlıktan çıkarıldı.");
-            social.BlockRequested += id => Do(done => _social!.Block(id, done), "Engellendi.");
-            social.UnblockRequested += id => Do(done => _social!.Unblock(id, done), "Engel kaldırıldı.");
-            social.InviteRequested += id => Do(done => _social!.PartyInvite(id, done), "Parti daveti gönderildi (60 sn geçerli).");
-            social.PartyLeaveRequested += () => Do(done => _social!.PartyLeave(done), "Partiden ayrıldın.");
-            social.PartyKickRequested += id => Do(done => _social!.PartyKick(id, done), "Partiden çıkarıldı.");
-            social.PartyPromoteRequested += id => Do(done => _social!.PartyPromote(id, done), "Liderlik devredildi.");
+            social.AddRequested += nick => CallSocial(done => _social!.AddFriend(nick, done), "İstek gönderildi.");
+            social.AcceptRequested += id => CallSocial(done => _social!.AcceptFriend(id, done), "Arkadaş eklendi.");
+            social.DeclineRequested += id => CallSocial(done => _social!.DeclineFriend(id, done), "İstek reddedildi.");
+            social.CancelRequested += id => CallSocial(done => _social!.CancelRequest(id, done), "İstek geri alındı.");
+            social.RemoveRequested += id => CallSocial(done => _social!.RemoveFriend(id, done), "Arkadaşlıktan çıkarıldı.");
+            social.BlockRequested += id => CallSocial(done => _social!.Block(id, done), "Engellendi.");
+            social.UnblockRequested += id => CallSocial(done => _social!.Unblock(id, done), "Engel kaldırıldı.");
+            social.InviteRequested += id => CallSocial(done => _social!.PartyInvite(id, done), "Parti daveti gönderildi (60 sn geçerli).");
+            social.PartyLeaveRequested += () => CallSocial(done => _social!.PartyLeave(done), "Partiden ayrıldın.");
+            social.PartyKickRequested += id => CallSocial(done => _social!.PartyKick(id, done), "Partiden çıkarıldı.");
+            social.PartyPromoteRequested += id => CallSocial(done => _social!.PartyPromote(id, done), "Liderlik devredildi.");
             WireChat();
         }
         // A client is created only when none exists, so returning to the home screen keeps the
@@ -1122,7 +1122,7 @@ public sealed class Controller : IDisposable
 
     /// <summary>Sosyal işlemi çağırır; sonucu (başarı metni ya da hata)
     /// panelde gösterir.</summary>
-    private void Do(Action<Action<SocialReply>> call, string success)
+    private void CallSocial(Action<Action<SocialReply>> call, string success)
     {
         if (_social is null) return;
         // The previous result is cleared before the new request, so a slow reply isn't shown next
@@ -1187,9 +1187,9 @@ public sealed class Controller : IDisposable
                     Text = notice.Text,
                     Seconds = 15,
                     PrimaryLabel = "Kabul et",
-                    Primary = () => Do(done => _social!.AcceptFriend(notice.Person.Id, done), "Arkadaş eklendi."),
+                    Primary = () => CallSocial(done => _social!.AcceptFriend(notice.Person.Id, done), "Arkadaş eklendi."),
                     SecondaryLabel = "Reddet",
-                    Secondary = () => Do(done => _social!.DeclineFriend(notice.Person.Id, done), "İstek reddedildi."),
+                    Secondary = () => CallSocial(done => _social!.DeclineFriend(notice.Person.Id, done), "İstek reddedildi."),
                 });
                 break;
             case SocialNoticeKind.FriendAccepted:
@@ -1205,9 +1205,9 @@ public sealed class Controller : IDisposable
                     Seconds = Math.Max(1, invite.ExpiresIn),
                     Countdown = true,
                     PrimaryLabel = "Katıl",
-                    Primary = () => Do(done => _social!.PartyAccept(invite.InviteId, done), "Partiye katıldın."),
+                    Primary = () => CallSocial(done => _social!.PartyAccept(invite.InviteId, done), "Partiye katıldın."),
                     SecondaryLabel = "Reddet",
-                    Secondary = () => Do(done => _social!.PartyDecline(invite.InviteId, done), "Davet reddedildi."),
+                    Secondary = () => CallSocial(done => _social!.PartyDecline(invite.InviteId, done), "Davet reddedildi."),
                 });
                 break;
             // This case only matches with a lobby present, which the ! in ShowLobbyToast relies
@@ -1279,7 +1279,7 @@ public sealed class Controller : IDisposable
         {
             // The lobby code travels as a launch argument. The returned object is disposed when
             // the method ends, and only ApiException is turned into a toast.
-            using var _ = await Task.Run(() => Core.PlayAsync(new[] { "-arenaJoinLobby", code }, CancellationToken.None));
+            using var _ = await Task.Run(() => Core.PlayAsync(new[] { GameLauncher.JoinLobbySwitch, code }, CancellationToken.None));
             Log.Write(_paths, "oyun partiye katılmak için açıldı");
         }
         catch (ApiException problem)

@@ -27,16 +27,16 @@ public sealed class KilimStrip : Control
 
     public override void Render(DrawingContext context)
     {
-        double tile = Bounds.Width;
+        double width = Bounds.Width;
         // For example, a height of 28 gives scale 2. A period is then 28 × 2 = 56 px, and the
         // second motif starts 28 px into each period.
         double scale = Bounds.Height / 14;
         // With no height the period is zero and the loop would never end; there is nothing to draw.
         if (scale <= 0) return;
-        for (double x = 0; x < tile; x += 28 * scale)
-            foreach (double cy in new double[] { 0, 14 })
+        for (double x = 0; x < width; x += 28 * scale)
+            foreach (double offset in new double[] { 0, 14 })
             {
-                double left = x + cy * scale;
+                double left = x + offset * scale;
                 context.DrawGeometry(null, Outline, Diamond(left, scale, 0, 7, 7, 6));
                 // The filled inner diamond spans 4.5 to 9.5 units, centred inside the 0–14 outline
                 // around y = 7.

@@ -22,7 +22,7 @@ public static class Program
     public static int Main(string[] args)
     {
         var paths = LauncherPaths.Default();
-        if (args.Length > 0 && args[0] == "--cli")
+        if (args.Length > 0 && args[0] == LauncherCli.Switch)
         {
             CrashReport.InstallBackground(paths);
             return CliHost.RunAsync(paths, args[1..]).GetAwaiter().GetResult();

@@ -152,7 +152,7 @@ public static class SocialSamples
 		{
 			Mode = "2v2", Season = "Sezon 0 — Deneme", Placed = false,
 			PlacementGames = 3, Games = 3,
-			Badge = 14
+			Badge = Arena.Social.SocialRanks.Unplaced
 		};
 		return snapshot;
 	}
@@ -239,11 +239,11 @@ public static class SocialSamples
 		// This needs snapshot.Party with at least two members, as Party builds it. Members[1] is
 		// whoever was added second, and that is the viewer when Party was called with leader
 		// false.
-		var party = snapshot.Party.Members;
-		var other = new Arena.Social.SocialPerson { Id = party[1].Id, Nickname = party[1].Nickname };
+		var members = snapshot.Party.Members;
+		var other = new Arena.Social.SocialPerson { Id = members[1].Id, Nickname = members[1].Nickname };
 		return new System.Collections.Generic.List<Arena.Social.SocialChatMessage>
 		{
-			Line("s_1", other, string.Empty, party[1].Nickname + " partiye katıldı.", "party", 6, system: true),
+			Line("s_1", other, string.Empty, members[1].Nickname + " partiye katıldı.", "party", 6, system: true),
 			Line("m_1", other, string.Empty, "Hazırım. Kim lider?", "party", 5),
 			Line("m_2", snapshot.Self, string.Empty, "Ben kuruyorum, sıraya giriyoruz.", "party", 4)
 		};

@@ -277,7 +277,7 @@ public sealed class ChatPane : UserControl
 
 		// The bubble hugs its text, capped so a paragraph does not reach the
 		// other side, instead of filling the thread's full width like a row.
-		var bubble = new Border
+		return new Border
 		{
 			Child = body,
 			Padding = new Thickness(10, 6, 10, 6),
@@ -286,7 +286,6 @@ public sealed class ChatPane : UserControl
 			Background = mine ? Palette.GoldLight : Palette.PanelLight,
 			HorizontalAlignment = mine ? HorizontalAlignment.Right : HorizontalAlignment.Left
 		};
-		return bubble;
 	}
 
 	/// <summary>

@@ -123,30 +123,30 @@ public partial class HomeView : UserControl
         InfoCard.SetValue(Grid.ColumnSpanProperty, rank is not null ? 1 : 3);
         // The 2v2 row goes with the card, so no stale line is read back while the card is hidden.
         if (rank is null) { League2Row.IsVisible = false; return; }
-        int levelBadge = rank.Placed ? rank.Badge : 14;    // henüz yoksa "Çırak"
+        int levelBadge = rank.Placed ? rank.Badge : Arena.Social.SocialRanks.Unplaced;    // henüz yoksa "Çırak"
         LeagueBadge.Source = Badges.Image(levelBadge);
         // Tag keeps the badge number so LeagueBadgeShown can read it back.
         LeagueBadge.Tag = levelBadge;
         // League 4 and above counts as top: points are shown without the /100 cap and the bar is
         // hidden.
-        bool top = rank.Placed && rank.League >= 4;
+        bool top = rank.Placed && rank.League >= Arena.Social.SocialRanks.TopLeague;
         LeagueName.Text = rank.Placed ? rank.Name : "Yerleştirme " + rank.PlacementGames + "/" + rank.PlacementTotal;
         LeagueLine.Text = !rank.Placed
             ? rank.PlacementTotal + " dereceli maçtan sonra ligin belli olur."
             : top ? rank.Points + " puan"
-                : rank.Points + " / " + 100 + " puan"
+                : rank.Points + " / " + Arena.Social.SocialRanks.StepPoints + " puan"
                   + (rank.Shield && rank.Points == 0 ? "  ·  koruma" : "");
         LeagueBar.IsVisible = !top;
         // Placed: Points/100, e.g. 45 points gives 0.45. Unplaced: 3 of 10 placement games gives
         // 0.3. A PlacementTotal of 0 gives 0 instead of dividing by zero.
-        LeagueBar.Value = rank.Placed ? rank.Points / 100d
+        LeagueBar.Value = rank.Placed ? rank.Points / (double)Arena.Social.SocialRanks.StepPoints
             : rank.PlacementTotal > 0 ? (double)rank.PlacementGames / rank.PlacementTotal : 0;
         LeagueSeason.Text = (rank.Season.Length > 0 ? rank.Season + "  ·  " : "") + "Sıraya oyundan girilir.";
 
         League2Row.IsVisible = rank2v2 is not null;
         if (rank2v2 is not null)
         {
-            int badge = rank2v2.Placed ? rank2v2.Badge : 14;
+            int badge = rank2v2.Placed ? rank2v2.Badge : Arena.Social.SocialRanks.Unplaced;
             League2Badge.Source = Badges.Image(badge);
             League2Badge.Tag = badge;
             League2Text.Text = "2v2: " + (rank2v2.Placed ? rank2v2.Name + "  ·  " + rank2v2.Points + " puan"

@@ -161,7 +161,7 @@ public sealed class LeaderboardView : UserControl
             : $"Yerleştirme {me.PlacementGames.ToString(CultureInfo.InvariantCulture)}/{me.PlacementTotal.ToString(CultureInfo.InvariantCulture)}: beş dereceli maçtan sonra sıralamaya girersin.";
         var line = new StackPanel { Orientation = Orientation.Horizontal };
         // Unplaced players always show badge 14 rather than their own badge.
-        line.Children.Add(Badges.Element(me.Placed ? me.Badge : 14, 30));
+        line.Children.Add(Badges.Element(me.Placed ? me.Badge : SocialRanks.Unplaced, 30));
         line.Children.Add(new TextBlock
         {
             Text = MineText, Classes = { "body" }, Margin = new Avalonia.Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
@@ -226,13 +226,12 @@ public sealed class LeaderboardView : UserControl
         Cell(league, 3);
         Cell(points, 4, HorizontalAlignment.Right);
 
-        var border = new Border
+        return new Border
         {
             Child = grid,
             Padding = new Avalonia.Thickness(6, header ? 0 : 3, 10, header ? 4 : 3),
             Background = mine ? Palette.PanelLight : Avalonia.Media.Brushes.Transparent,
             CornerRadius = new Avalonia.CornerRadius(8),
         };
-        return border;
     }
 }

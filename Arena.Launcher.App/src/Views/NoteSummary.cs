@@ -27,10 +27,10 @@ public sealed class NoteSummary
                 {
                     title = line.TrimStart('#', ' ');
                     // "# Sürüm Notları — vX.Y" biçiminde başlıkta yalnız tireden sonrası alınıyor.
-                    var di = title.IndexOf(" — ", StringComparison.Ordinal);
+                    var dash = title.IndexOf(" — ", StringComparison.Ordinal);
                     // For example, "Sürüm Notları — v2.1" becomes "v2.1"; a dash at position 0 is
                     // not treated as a separator.
-                    if (di > 0) title = title[(di + 3)..].Trim();
+                    if (dash > 0) title = title[(dash + 3)..].Trim();
                 }
                 continue;
             }
