@@ -1,7 +1,7 @@
 namespace Arena.Launcher;
 
 /// <summary>
-/// One-shot launch code minted by <c>POST /v1/launch-code</c>.
+/// One-shot launch code minted by <c>POST /auth/launch-code</c>.
 /// </summary>
 /// <param name="Code">Opaque code the launcher passes to the game on the command line.</param>
 /// <param name="ExpiresIn">Seconds until the code stops being accepted.</param>
